@@ -985,7 +985,7 @@ namespace aspNetIMAP {
 			if(optimizedForNetwork) {
 				ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.MimeEnvelope, indexType);
 				string clientResult = cr.ToString();
-				mimeEnvelopes = aspNetIMAP.MimeEnvelope.Parse(clientResult, cr.RequestEncoding());
+				mimeEnvelopes = aspNetIMAP.MimeEnvelope.Parse(clientResult, cr.GetTag());
 			} else {
 				// NOT a network optimized way of getting MimeEnvelopes (get's headers, then each part of bodystructure individually)
 				// get headers.. create message..

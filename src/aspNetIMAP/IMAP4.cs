@@ -369,7 +369,7 @@ namespace aspNetIMAP
 		private bool ShouldLogBytes()
 		{
 			if(mLogger==null){return false;}
-			return mLogger.LogsBytes();
+			return mLogger.IsLoggingActive();
 		}
 
 		/// <summary>
@@ -397,7 +397,7 @@ namespace aspNetIMAP
 		internal void LogText(string message, bool sent)
 		{
 			if(mLogger==null) return;
-			mLogger.WriteText(message, sent);
+			mLogger.AppendEntry(message, sent);
 		}
 		#endregion
 
@@ -587,6 +587,7 @@ namespace aspNetIMAP
 		/// <summary>
 		/// Gets or sets the IPEndPoint associated with the socket. This can be used for Ip adresses or ports etc.
 		/// </summary>
+		[System.Xml.Serialization.XmlIgnore()]
 		public IPEndPoint LocalEndPoint
 		{
 			set
@@ -791,7 +792,7 @@ namespace aspNetIMAP
 				// the handler runs on the synchronizing object's thread.
 				if(mSynchronizingObject!=null)
 				{
-					mSynchronizingObject.BeginInvoke(mResponseCallback,new object[]{e.Command,e.Data,e.DataCount});
+					mSynchronizingObject.BeginInvoke(mResponseCallback,new object[]{this,e});
 				}
 				else
 				{

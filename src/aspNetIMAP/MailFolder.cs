@@ -1534,7 +1534,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.ThrowOnCompletion(tag, m_state, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓛᓛᓘᓛᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓠᓑᓒᓕᓎᒉᓛᓎᓝᓛᓒᓎᓟᓒᓗᓐᒉᓏᓘᓕᓍᓎᓛᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒗ"));
 
-			string infoValues = aspNetMmieInternal.ImapHelper.ExtractValue(tag, localData.Keyword(), m_state.ToString());
+			string infoValues = aspNetMmieInternal.ImapHelper.ExtractValue(tag, localData.GetName(), m_state.ToString());
 
 			FolderInformation info = FolderInformation.FromResponse(infoValues, m_path);
 

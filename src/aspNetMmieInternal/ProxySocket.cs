@@ -615,7 +615,7 @@ namespace aspNetMmieInternal
 			// Unlike LogBytes, this does not check imap for null before use.
 			if (imap.Logger != null && imap.Logger.Enabled)
 			{
-				imap.Logger.ᐄ(text, true);
+				imap.Logger.AppendEntry(text, true);
 			}
 		}
 

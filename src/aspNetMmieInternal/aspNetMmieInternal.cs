@@ -238,9 +238,9 @@ namespace aspNetMmieInternal
 		/// One shared instance with an empty set and ordinal index type; it cannot be changed
 		/// because both fields are read-only through properties.
 		/// </summary>
-		public static MessageSetSelector Empty 
+		public static MessageSetSelector Empty()
 		{
-			get{return empty;}
+			return empty;
 		}
 		private static MessageSetSelector empty = new MessageSetSelector(string.Empty, aspNetIMAP.IndexType.Ordinal);
 
