@@ -80,4 +80,36 @@ namespace aspNetIMAP {
         public IMAPProxyException(SerializationInfo info, StreamingContext context) : base(info, context) {
         }
     }
+
+    /// <summary>
+    /// The server answered a command with an error.
+    /// </summary>
+    [Serializable]
+    [CLSCompliant(true)]
+    public class IMAPProtocolException : IMAPException {
+        public IMAPProtocolException() : base() {
+        }
+
+        public IMAPProtocolException(string errorMessage) : base(errorMessage) {
+        }
+
+        public IMAPProtocolException(SerializationInfo info, StreamingContext context) : base(info, context) {
+        }
+    }
+
+    /// <summary>
+    /// The server refused the login.
+    /// </summary>
+    [Serializable]
+    [CLSCompliant(true)]
+    public class IMAPLoginException : IMAPException {
+        public IMAPLoginException() : base() {
+        }
+
+        public IMAPLoginException(string errorMessage) : base(errorMessage) {
+        }
+
+        public IMAPLoginException(SerializationInfo info, StreamingContext context) : base(info, context) {
+        }
+    }
 }
