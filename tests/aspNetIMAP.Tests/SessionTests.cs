@@ -29,48 +29,28 @@ namespace aspNetIMAP.Tests
 
 		/// <summary>
 		/// Connects through the proxy from 127.0.0.3, so that the server sees the proxy's address
-		/// only when the connection went through the proxy.
+		/// only when the connection went through the proxy. SOCKS5 with remote DNS sends the host
+		/// name; danted has no SOCKS4a.
 		/// </summary>
-		private static FakeServer ConnectThroughProxy(IMAPProxyType type, string host, bool remoteDns)
+		[Theory]
+		[InlineData(IMAPProxyType.Socks4, "127.0.0.1", false)]
+		[InlineData(IMAPProxyType.Socks5, "127.0.0.1", false)]
+		[InlineData(IMAPProxyType.Socks5, "localhost", true)]
+		public void ConnectsThroughSocksProxy(IMAPProxyType type, string host, bool remoteDns)
 		{
 			string[] socks = Peer("IMAP_TEST_SOCKS");
-			FakeServer server = new FakeServer(Ok);
-			IMAP4 imap = TestLicense.NewClient();
-			imap.LocalEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.3"), 0);
-			imap.Proxy = new IMAPProxy(socks[0], int.Parse(socks[1]));
-			imap.Proxy.Type = type;
-			imap.Proxy.UseRemoteDns = remoteDns;
-			// The greeting is read; the CAPABILITY reply is then taken for an error, since the
-			// status check rests on hidden strings.
-			Assert.Throws<IMAPProtocolException>(() => imap.Connect(host, server.Port));
-			Assert.True(imap.IsConnected);
-			Assert.EndsWith("CAPABILITY", server.Lines(1)[0]);
-			return server;
-		}
-
-		[Fact]
-		public void Socks4ConnectsThroughProxy()
-		{
-			using(FakeServer server = ConnectThroughProxy(IMAPProxyType.Socks4, "127.0.0.1", false))
+			using(FakeServer server = new FakeServer(Ok))
 			{
-				Assert.Equal(IPAddress.Loopback, server.ClientEndPoint.Address);
-			}
-		}
-
-		[Fact]
-		public void Socks5ConnectsThroughProxy()
-		{
-			using(FakeServer server = ConnectThroughProxy(IMAPProxyType.Socks5, "127.0.0.1", false))
-			{
-				Assert.Equal(IPAddress.Loopback, server.ClientEndPoint.Address);
-			}
-		}
-
-		[Fact]
-		public void Socks5SendsHostNameWithRemoteDns()
-		{
-			using(FakeServer server = ConnectThroughProxy(IMAPProxyType.Socks5, "localhost", true))
-			{
+				IMAP4 imap = TestLicense.NewClient();
+				imap.LocalEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.3"), 0);
+				imap.Proxy = new IMAPProxy(socks[0], int.Parse(socks[1]));
+				imap.Proxy.Type = type;
+				imap.Proxy.UseRemoteDns = remoteDns;
+				// The greeting is read; the CAPABILITY reply is then taken for an error, since the
+				// status check rests on hidden strings.
+				Assert.Throws<IMAPProtocolException>(() => imap.Connect(host, server.Port));
+				Assert.True(imap.IsConnected);
+				Assert.EndsWith("CAPABILITY", server.Lines(1)[0]);
 				Assert.Equal(IPAddress.Loopback, server.ClientEndPoint.Address);
 			}
 		}
