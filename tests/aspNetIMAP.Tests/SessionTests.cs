@@ -129,6 +129,18 @@ namespace aspNetIMAP.Tests
 		}
 
 		[Fact]
+		public void ExecuteCommandSendsRawTextAndReturnsReply()
+		{
+			using(FakeServer server = new FakeServer(Ok))
+			{
+				IMAP4 imap = TestLicense.NewClient();
+				Assert.Throws<IMAPProtocolException>(() => imap.Connect("127.0.0.1", server.Port));
+				Assert.Equal("* CAPABILITY IMAP4rev1\r\nX1 OK done\r\n", imap.ExecuteCommand("X1", "X1 NOOP"));
+				Assert.Equal("X1 NOOP", server.Lines(2)[1]);
+			}
+		}
+
+		[Fact]
 		public void AuthenticateLoginStepsKeepCredentialsOutOfLog()
 		{
 			Command start = new Command((int)ResponseSink.AuthLogin, MessageSetSelector.Empty(), "A1");
