@@ -1037,10 +1037,10 @@ namespace aspNetIMAP
 		/// </summary>
 		public void Cancel()
 		{
-			this.CloseSocket();
-			// The flag is set after the socket is closed and stays true until the next successful
-			// OpenConnection.
+			// The flag is set before the socket is closed, so a command blocked on it reports the
+			// cancellation; it stays true until the next successful OpenConnection.
 			this.mConnectionCanceled=true;
+			this.CloseSocket();
 		}
 
 		/// <summary>

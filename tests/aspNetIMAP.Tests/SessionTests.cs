@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using aspNetMmieInternal;
 using Xunit;
 
@@ -157,6 +158,24 @@ namespace aspNetIMAP.Tests
 			step.SetRequestText("c2VjcmV0\r\n");
 			Assert.Equal("c2VjcmV0\r\n", step.GetRequestText());
 			Assert.DoesNotContain("c2VjcmV0", step.GetLogText());
+		}
+
+		[Fact]
+		public void CancelEndsBlockedCommandWithCancellation()
+		{
+			// The server greets, then stays silent: the CAPABILITY that Reconnect sends blocks
+			// until another thread cancels. The race is tried a few times.
+			for(int i = 0; i < 5; i++)
+			{
+				using(FakeServer server = new FakeServer(delegate(string tag, string command) { return string.Empty; }))
+				{
+					IMAP4 imap = TestLicense.NewClient();
+					imap.Server = "127.0.0.1";
+					imap.Port = server.Port;
+					new Thread(delegate() { server.Lines(1); imap.Cancel(); }).Start();
+					Assert.Throws<IMAPConnectionCancelledException>(() => imap.Reconnect());
+				}
+			}
 		}
 
 		[Fact]
