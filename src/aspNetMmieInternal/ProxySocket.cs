@@ -32,7 +32,8 @@ namespace aspNetMmieInternal
 		private EndPoint targetEndPoint;
 		/// <summary>
 		/// Counts handshake rounds; BuildSocks5Request increments it before building, so step 1 is
-		/// method selection and step 2 is the connect request.
+		/// method selection and step 2 is the connect request, or the username/password request
+		/// when the proxy chose that method, and then step 3 is the connect request.
 		/// </summary>
 		private int negotiationStep = 0;
 		private bool useProxy = false;
@@ -209,7 +210,7 @@ namespace aspNetMmieInternal
 					Log(ResourceStrings.ᐁ("ᒬᓘᓗᓗᓎᓌᓝᓎᓍᒉᓝᓘᒉᒼᓘᓌᓔᓜᒞᒉᓙᓛᓘᓡᓢᑶᑳ"));
 					replyLength = BuildSocks5Request(ref request);
 					// A build result of 0 ends the handshake, which happens after the connect
-					// request or when username/password authentication was selected.
+					// request.
 					while (replyLength > 0)
 					{
 						CheckSocks5Reply(SendAndReceive(request, replyLength));
@@ -417,9 +418,25 @@ namespace aspNetMmieInternal
 				// The method-selection reply is 2 bytes: version and chosen method.
 				return 2;
 			}
-			if (negotiationStep == 2)
+			if (negotiationStep == 2 && GetProxyAuthentication() == IMAPProxyAuthentication.UsernamePassword)
 			{
-				if (GetProxyAuthentication() == IMAPProxyAuthentication.None)
+				// RFC 1929: version 1, then the user and the password, each after its length.
+				byte[] user = encoding.GetBytes(GetUserId());
+				byte[] password = encoding.GetBytes(GetProxyPassword());
+				buffer = new byte[3 + user.Length + password.Length];
+				buffer[0] = 1;
+				buffer[1] = (byte)user.Length;
+				user.CopyTo(buffer, 2);
+				buffer[2 + user.Length] = (byte)password.Length;
+				password.CopyTo(buffer, 3 + user.Length);
+				request = buffer;
+				// The reply is 2 bytes: version and status.
+				return 2;
+			}
+			if (negotiationStep == 2 || negotiationStep == 3)
+			{
+				// The connect request follows method selection, or the username/password step.
+				if (negotiationStep == 2 || GetProxyAuthentication() == IMAPProxyAuthentication.UsernamePassword)
 				{
 					if (GetUseRemoteHostName())
 					{
@@ -480,7 +497,16 @@ namespace aspNetMmieInternal
 				SetProxyAuthentication((IMAPProxyAuthentication)reply[1]);
 				return;
 			}
-			if (negotiationStep == 2 && GetProxyAuthentication() == IMAPProxyAuthentication.None)
+			if (negotiationStep == 2 && GetProxyAuthentication() == IMAPProxyAuthentication.UsernamePassword)
+			{
+				// Status 0 means the proxy accepted the user and the password.
+				if (reply[1] != 0)
+				{
+					throw new IMAPProxyException("The proxy server refused the user name or the password.");
+				}
+				return;
+			}
+			if (negotiationStep == 2 || negotiationStep == 3)
 			{
 				if (reply[0] != 5)
 				{

@@ -12,7 +12,8 @@ namespace aspNetIMAP.Tests
 {
 	/// <summary>
 	/// Connections (plain, SOCKS4, SOCKS5, TLS) and the commands that open a session. The peers
-	/// are found through IMAP_TEST_SOCKS and IMAP_TEST_TLS (host:port), which tests/run sets.
+	/// are found through IMAP_TEST_SOCKS and IMAP_TEST_TLS (host:port) and IMAP_TEST_SOCKS_AUTH
+	/// (host:port:user:password), which tests/run sets.
 	/// </summary>
 	public class SessionTests
 	{
@@ -50,6 +51,32 @@ namespace aspNetIMAP.Tests
 				// The greeting is read; the CAPABILITY reply is then taken for an error, since the
 				// status check rests on hidden strings.
 				Assert.Throws<IMAPProtocolException>(() => imap.Connect(host, server.Port));
+				Assert.True(imap.IsConnected);
+				Assert.EndsWith("CAPABILITY", server.Lines(1)[0]);
+				Assert.Equal(IPAddress.Loopback, server.ClientEndPoint.Address);
+			}
+		}
+
+		/// <summary>
+		/// SOCKS5 through a danted that asks for a user name and a password: a wrong password is
+		/// refused by the proxy, the right one reaches the server.
+		/// </summary>
+		[Fact]
+		public void ConnectsThroughSocks5WithUsernameAndPassword()
+		{
+			string[] socks = Peer("IMAP_TEST_SOCKS_AUTH");
+			using(FakeServer server = new FakeServer(Ok))
+			{
+				IMAP4 imap = TestLicense.NewClient();
+				imap.LocalEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.3"), 0);
+				imap.Proxy = new IMAPProxy(socks[0], int.Parse(socks[1]));
+				imap.Proxy.Type = IMAPProxyType.Socks5;
+				imap.Proxy.Username = socks[2];
+				imap.Proxy.Password = "wrong";
+				IMAPException refused = Assert.Throws<IMAPException>(() => imap.Connect("127.0.0.1", server.Port));
+				Assert.IsType<IMAPProxyException>(refused.InnerException);
+				imap.Proxy.Password = socks[3];
+				Assert.Throws<IMAPProtocolException>(() => imap.Connect("127.0.0.1", server.Port));
 				Assert.True(imap.IsConnected);
 				Assert.EndsWith("CAPABILITY", server.Lines(1)[0]);
 				Assert.Equal(IPAddress.Loopback, server.ClientEndPoint.Address);
