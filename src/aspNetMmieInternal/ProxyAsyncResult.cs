@@ -33,13 +33,18 @@ namespace aspNetMmieInternal
 		{
 			get
 			{
-				if (waitHandle == null)
+				// Locked with Complete: the handle either exists when Complete runs and is set
+				// there, or is created after it, already signalled.
+				lock (this)
 				{
-					// Created lazily in the current state, so a handle requested after completion
-					// is already signalled.
-					waitHandle = new ManualResetEvent(completed);
+					if (waitHandle == null)
+					{
+						// Created lazily in the current state, so a handle requested after
+						// completion is already signalled.
+						waitHandle = new ManualResetEvent(completed);
+					}
+					return waitHandle;
 				}
-				return waitHandle;
 			}
 		}
 
@@ -55,12 +60,13 @@ namespace aspNetMmieInternal
 
 		internal void Complete()
 		{
-			// The state is cleared on completion, so AsyncState reads null afterwards.
-			asyncState = null;
-			completed = true;
-			if (waitHandle != null)
+			lock (this)
 			{
-				waitHandle.Set();
+				completed = true;
+				if (waitHandle != null)
+				{
+					waitHandle.Set();
+				}
 			}
 		}
 	}

@@ -24,6 +24,10 @@ namespace aspNetMmieInternal
 		/// is pending; EndConnect uses it to pick the matching End call.
 		/// </summary>
 		private int pendingOperation;
+		/// <summary>
+		/// The failure that ended the asynchronous handshake, thrown again by EndConnect.
+		/// </summary>
+		private Exception handshakeError;
 		private ProxyAsyncResult proxyResult;
 		private Socket socket;
 		private string serverName;
@@ -157,7 +161,7 @@ namespace aspNetMmieInternal
 
 		public void Close()
 		{
-			if (socket != null && socket.Connected)
+			if (socket != null)
 			{
 				socket.Close();
 			}
@@ -236,11 +240,13 @@ namespace aspNetMmieInternal
 			negotiationStep = 0;
 			targetEndPoint = remoteEP;
 			pendingOperation = 0;
+			handshakeError = null;
 			if (GetUseProxy() && GetProxyType() != IMAPProxyType.None && socket.ProtocolType == ProtocolType.Tcp)
 			{
 				proxyResult = new ProxyAsyncResult();
 				proxyResult.Start(state);
-				userCallback = callback;
+				// A caller that waits on the result's handle may pass no callback.
+				userCallback = callback ?? delegate(IAsyncResult result) { };
 				userState = state;
 				pendingResult = socket.BeginConnect(GetProxyEndPoint(), new AsyncCallback(OnProxyConnected), null);
 				return proxyResult;
@@ -253,10 +259,14 @@ namespace aspNetMmieInternal
 		{
 			// When a proxy is in use, only the operation recorded in pendingOperation is ended,
 			// because the caller holds a ProxyAsyncResult rather than a socket result.
-			if (GetUseProxy() || GetProxyType() == IMAPProxyType.None)
+			if (!GetUseProxy() || GetProxyType() == IMAPProxyType.None)
 			{
 				socket.EndConnect(asyncResult);
 				return;
+			}
+			if (handshakeError != null)
+			{
+				throw handshakeError;
 			}
 			if (pendingOperation == 0)
 			{
@@ -530,7 +540,7 @@ namespace aspNetMmieInternal
 			socket.Send(request);
 			while (total < replyLength)
 			{
-				received = socket.Receive(chunk);
+				received = socket.Receive(chunk, replyLength - total, SocketFlags.None);
 				if (received > 0)
 				{
 					Array.Copy(chunk, 0, reply, total, received);
@@ -547,8 +557,8 @@ namespace aspNetMmieInternal
 		private void OnProxyConnected(IAsyncResult result)
 		{
 			// Each callback builds and sends the next request, and the reply callback repeats this
-			// until the handshake ends or fails; any error closes the socket and still completes
-			// proxyResult before calling the user callback.
+			// until the handshake ends or fails; any error is kept for EndConnect, closes the socket
+			// and still completes proxyResult before calling the user callback.
 			if (result.IsCompleted)
 			{
 				pendingOperation = 1;
@@ -565,11 +575,12 @@ namespace aspNetMmieInternal
 				{
 					pendingResult = socket.BeginSend(request, 0, request.Length, SocketFlags.None, new AsyncCallback(OnRequestSent), null);
 				}
-				catch
+				catch (Exception ex)
 				{
+					handshakeError = ex;
 					socket.Close();
 					proxyResult.Complete();
-					userCallback(result);
+					userCallback(proxyResult);
 				}
 			}
 		}
@@ -584,11 +595,12 @@ namespace aspNetMmieInternal
 					receiveBuffer = new byte[expectedLength];
 					pendingResult = socket.BeginReceive(receiveBuffer, 0, expectedLength, SocketFlags.None, new AsyncCallback(OnReplyReceived), null);
 				}
-				catch
+				catch (Exception ex)
 				{
+					handshakeError = ex;
 					socket.Close();
 					proxyResult.Complete();
-					userCallback(result);
+					userCallback(proxyResult);
 				}
 			}
 		}
@@ -605,7 +617,7 @@ namespace aspNetMmieInternal
 					{
 						CheckSocks4Reply(receiveBuffer);
 						proxyResult.Complete();
-						userCallback(result);
+						userCallback(proxyResult);
 					}
 					else
 					{
@@ -619,15 +631,16 @@ namespace aspNetMmieInternal
 						else
 						{
 							proxyResult.Complete();
-							userCallback(result);
+							userCallback(proxyResult);
 						}
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
+					handshakeError = ex;
 					socket.Close();
 					proxyResult.Complete();
-					userCallback(result);
+					userCallback(proxyResult);
 				}
 			}
 		}

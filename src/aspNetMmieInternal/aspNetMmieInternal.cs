@@ -459,7 +459,11 @@ namespace aspNetMmieInternal
 				{
 					lineCount++;
 					if (lineCount>1)
+					{
+						// ReadPrevious left the cursor before this line feed: the tail starts on it.
+						byteIndex++;
 						break;
+					}
 				}
 			}
 			if (length>0)

@@ -83,6 +83,46 @@ namespace aspNetIMAP.Tests
 			}
 		}
 
+		/// <summary>
+		/// The asynchronous connect through SOCKS5: a callback gets the result that BeginConnect
+		/// gave, with the caller's state; without one the caller waits on the result's handle.
+		/// </summary>
+		[Fact]
+		public void ProxySocketConnectsAsynchronously()
+		{
+			string[] socks = Peer("IMAP_TEST_SOCKS");
+			IMAPProxy proxy = new IMAPProxy(socks[0], int.Parse(socks[1]));
+			proxy.Type = IMAPProxyType.Socks5;
+			IMAP4 imap = TestLicense.NewClient();
+			object state = new object();
+			string Greeting(ProxySocket socket, IAsyncResult started)
+			{
+				socket.EndConnect(started);
+				byte[] buffer = new byte[100];
+				int read = socket.Receive(buffer, buffer.Length, SocketFlags.None);
+				socket.Close();
+				return Encoding.ASCII.GetString(buffer, 0, read);
+			}
+			using(FakeServer server = new FakeServer(Ok))
+			{
+				ProxySocket socket = proxy.CreateConnection(imap);
+				IAsyncResult called = null;
+				ManualResetEvent done = new ManualResetEvent(false);
+				IAsyncResult started = socket.BeginConnect(new IPEndPoint(IPAddress.Loopback, server.Port), delegate(IAsyncResult r) { called = r; done.Set(); }, state);
+				Assert.True(done.WaitOne(10000));
+				Assert.Same(started, called);
+				Assert.Same(state, started.AsyncState);
+				Assert.StartsWith("* OK", Greeting(socket, started));
+			}
+			using(FakeServer server = new FakeServer(Ok))
+			{
+				ProxySocket socket = proxy.CreateConnection(imap);
+				IAsyncResult started = socket.BeginConnect(new IPEndPoint(IPAddress.Loopback, server.Port), null, state);
+				Assert.True(started.AsyncWaitHandle.WaitOne(10000));
+				Assert.StartsWith("* OK", Greeting(socket, started));
+			}
+		}
+
 		[Fact]
 		public void ProxyRefusesMissingServerAndPortBelowOne()
 		{
