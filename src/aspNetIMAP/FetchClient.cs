@@ -81,6 +81,9 @@ namespace aspNetIMAP {
 		}
 		public BodyStructureAttachment[] Attachments(int messageNumber, IndexType indexType) {
 			BodyStructure bs = BodyStructure(messageNumber, indexType);
+			if(bs == null) {
+				return new BodyStructureAttachment[0];
+			}
 			BodyStructureAttachment[] attachments = bs.Attachments();
 			return attachments;
 		}
@@ -573,8 +576,8 @@ namespace aspNetIMAP {
 					o = IMAP4FetchItem.Rfc822HeaderPeek;
 				}
 				// we have support for filtering the results.. see if the client is using this functionality.
-				o += ".FIELDS";
 				if(filterHeadersBy != null && filterHeadersBy.Trim().Length > 0) {
+					o += ".FIELDS";
 					if(reverseFilters) {
 						o += ".NOT";
 					}
@@ -1234,10 +1237,14 @@ namespace aspNetIMAP {
 				return new byte[0];
 			}
 			// Throws when there is no folder or client; a null string is turned into an empty
-			// array before these checks.
+			// array before these checks. Without a request encoding the platform default is used.
 			ImapHelper.RequireNotNull("FetchClient", fc);
 			ImapHelper.RequireNotNull("MailFolder", fc.IMAP4);
-			return fc.IMAP4.RequestEncoding.GetBytes(mailContents);
+			System.Text.Encoding encoding = fc.IMAP4.RequestEncoding;
+			if(encoding == null) {
+				encoding = System.Text.Encoding.Default;
+			}
+			return encoding.GetBytes(mailContents);
 		}
 		public Stream ToStream(string mailContents) {
 			byte[] data = ToByteArray(mailContents);

@@ -204,9 +204,9 @@ namespace aspNetIMAP
 			info.Path = path;
 			// Folder name
 			if(path != null && path.Length > 0){
-				// The name is everything after the first separator; a path with no separator, or
-				// one ending right after its first separator, uses the whole path as the name.
-				int separatorPos = path.IndexOf(ProtocolConstants.ConstantI);
+				// The name is everything after the last separator; a path with no separator, or
+				// one ending right after its last separator, uses the whole path as the name.
+				int separatorPos = path.LastIndexOf(ProtocolConstants.ConstantI);
 				if(separatorPos > -1 && separatorPos + 1 < path.Length){
 					info.Name = path.Substring(separatorPos + 1);
 				}

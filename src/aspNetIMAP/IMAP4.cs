@@ -1199,13 +1199,19 @@ namespace aspNetIMAP
 		/// </summary>
 		public bool Disconnect()
 		{
-			if(mSocket!=null)
+			try
 			{
-				// LOGOUT is sent only while a socket exists. The socket is closed afterwards in
-				// every case, and the method always returns true.
-				this.Logout();
+				if(mSocket!=null)
+				{
+					// LOGOUT is sent only while a socket exists. The socket is closed afterwards
+					// in every case, also when LOGOUT throws; otherwise the method returns true.
+					this.Logout();
+				}
 			}
-			this.CloseSocket();
+			finally
+			{
+				this.CloseSocket();
+			}
 			return true;
 		}
 
@@ -1287,7 +1293,7 @@ namespace aspNetIMAP
 			int length=-1;
 			if(response.Length>0)
 			{
-				subend=response.IndexOf("\")");
+				subend=response.IndexOf(")");
 				if(subend>-1)
 				{
 					begin=response.IndexOf("\"",subend);
@@ -1617,6 +1623,7 @@ namespace aspNetIMAP
 			if(mPassword==null)
 			{
 				mPassword=string.Empty;
+				password=mPassword;
 			}
 			mAuthenticationType=authenticationType;
 			if(!mIsConnected)
@@ -1634,18 +1641,19 @@ namespace aspNetIMAP
 			switch(authenticationType)
 			{
 				case AuthenticationType.ClearText:
-					Command sendcmd=new Command((int)ResponseSink.Login,MessageSetSelector.Empty(),sTag,username,password);
-					// Every occurrence of the username and the password in the log text is masked,
-					// and the bytes sent stay unchanged.
+					// Both are sent as quoted strings, so spaces and quotes stay part of them.
+					Command sendcmd=new Command((int)ResponseSink.Login,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteString(username),ImapHelper.QuoteString(password));
+					// Every occurrence of the quoted username and password in the log text is
+					// masked, and the bytes sent stay unchanged.
 					if(!mLogCredentialInformation)
 					{
 						if(username.Length>0)
 						{
-							sendcmd.SetLogText(sendcmd.GetLogText().Replace(username,"**********"));
+							sendcmd.SetLogText(sendcmd.GetLogText().Replace(ImapHelper.QuoteString(username),"**********"));
 						}
 						if(password.Length>0)
 						{
-							sendcmd.SetLogText(sendcmd.GetLogText().Replace(password,"**********"));
+							sendcmd.SetLogText(sendcmd.GetLogText().Replace(ImapHelper.QuoteString(password),"**********"));
 						}
 					}
 					r=SendCommand(sTag,sendcmd);
@@ -1933,9 +1941,14 @@ namespace aspNetIMAP
 		public static IMAP4 DeSerialize(string path)
 		{
 			FileStream file =new FileStream(path,FileMode.Open,FileAccess.Read);
-			IMAP4 ret=DeSerialize(file);
-			file.Close();
-			return ret;
+			try
+			{
+				return DeSerialize(file);
+			}
+			finally
+			{
+				file.Close();
+			}
 		}
 
 		public static IMAP4 DeSerialize(Stream stream)
@@ -1951,9 +1964,14 @@ namespace aspNetIMAP
 		public static IMAP4 DeSerialize(string path,IFormatter formatter)
 		{
 			FileStream file =new FileStream(path,FileMode.Open,FileAccess.Read);
-			IMAP4 ret=DeSerialize(file,formatter);
-			file.Close();
-			return ret;
+			try
+			{
+				return DeSerialize(file,formatter);
+			}
+			finally
+			{
+				file.Close();
+			}
 		}
 
 		public static IMAP4 DeSerialize(Stream stream,IFormatter formatter)

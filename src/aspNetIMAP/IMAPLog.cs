@@ -390,20 +390,21 @@ namespace aspNetIMAP {
 				|| (this.sendToASPNETTrace)
 				) {
 
-				// An empty or null buffer still records a timestamp-only entry.
+				// An empty or null buffer records a timestamp-only entry and nothing else.
 				if (buffer == null || buffer.Length == 0) {
 					this.AppendEntry(String.Empty, logUsernameAndPassword);
+					return;
 				}
 				
 				// Raw bytes go to the file untranslated. The decoded copy below is sent with
 				// writeToFile false so the file does not get the text twice. If the first entry
 				// arrives this way, the header reaches every sink except the file.
 				if (this.path != null && this.path.Length > 0) {
-					System.IO.FileStream fs = System.IO.File.Open(this.path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-					fs.Write(buffer, offset, count);
+					using (System.IO.FileStream fs = System.IO.File.Open(this.path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite)) {
+						fs.Write(buffer, offset, count);
 
-					fs.Flush();
-					fs.Close();
+						fs.Flush();
+					}
 				}
 
 				// Setting default to UTF8 for logging...
@@ -443,7 +444,7 @@ namespace aspNetIMAP {
 
 				if (mask) {
 					DateTime now = DateTime.Now;
-					start = "{" + now.ToString("O", DateTimeFormatInfo.InvariantInfo) + "." + now.Millisecond.ToString("00") + "}";
+					start = "{" + now.ToString("O", DateTimeFormatInfo.InvariantInfo) + "." + now.Millisecond.ToString("000") + "}";
 				}
 
 				string init = String.Empty;

@@ -55,7 +55,7 @@ namespace aspNetIMAP
 			// prints with a leading '-'.
 			string offsetSign = time.GetUtcOffset(date).ToString().Substring(0, 1);
 			string offsetHours= Math.Abs(time.GetUtcOffset(date).Hours).ToString("00");
-			string offsetMins = time.GetUtcOffset(date).Minutes.ToString("00");
+			string offsetMins = Math.Abs(time.GetUtcOffset(date).Minutes).ToString("00");
 
 			if (offsetSign == "-") {
 				return "-" + offsetHours + offsetMins;

@@ -1317,9 +1317,8 @@ namespace aspNetIMAP
 
 			}
 
-			// A new name of one character or less falls back to m_path itself, so a
-			// single-character child name cannot be given here.
-			if(newFolderName != null && newFolderName.Length > 1)
+			// An empty new name falls back to m_path itself.
+			if(newFolderName != null && newFolderName.Length > 0)
 
 			{
 
@@ -1368,7 +1367,7 @@ namespace aspNetIMAP
 
 			}
 
-			if(oldFolderName != null && oldFolderName.Length > 1)
+			if(oldFolderName != null && oldFolderName.Length > 0)
 
 			{
 
@@ -2184,7 +2183,7 @@ namespace aspNetIMAP
 			int lastIndex = pathName.LastIndexOf(delimiter);
 
 			// A trailing delimiter, as in "a/b/", fails the length check, so the whole path is
-			// kept and then trimmed by the next step.
+			// kept; the next step trims it and takes its last part.
 			if(lastIndex > -1 && lastIndex + 1 < pathName.Length)
 
 			{
@@ -2204,6 +2203,8 @@ namespace aspNetIMAP
 				lastIndex = pathName.LastIndexOf(delimiter);
 
 				name = name.Substring(0, lastIndex);
+
+				name = name.Substring(name.LastIndexOf(delimiter) + 1);
 
 			}
 

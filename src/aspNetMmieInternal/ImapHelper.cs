@@ -445,6 +445,14 @@ namespace aspNetMmieInternal {
         }
 
         /// <summary>
+        /// An RFC 3501 quoted string: the value between double quotes, with each backslash and
+        /// double quote in it escaped by a backslash.
+        /// </summary>
+        internal static string QuoteString(string p_source) {
+            return "\"" + p_source.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
+        /// <summary>
         /// A value with no quote marker is wrapped in a pair of them. A value longer than 3
         /// characters with a marker inside its inner part has every marker removed and is then
         /// wrapped again. Any other value is returned as is, and null stays null.

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using Xunit;
 
 namespace aspNetIMAP.Tests
@@ -105,9 +106,51 @@ namespace aspNetIMAP.Tests
 				// The fetch is sent; its reply is then taken for an error (hidden strings).
 				Assert.Throws<IMAPProtocolException>(() => client.PartialBodySections("3", "TEXT", 0, 100, IndexType.Ordinal, false));
 				Assert.Throws<IMAPProtocolException>(() => client.BodySectionAsBinary(40, "1.2", IndexType.UniqueId, true));
-				string[] lines = server.Lines(3);
+				// Without IMAP4rev1 and with no filter, the whole header is fetched.
+				Assert.Throws<IMAPProtocolException>(() => client.HeadersFiltered("4", IndexType.Ordinal, null, false, false));
+				string[] lines = server.Lines(4);
 				Assert.EndsWith(" FETCH 3 BODY.PEEK[TEXT]<0.100>", lines[1]);
 				Assert.EndsWith(" UID FETCH 40 BODY[1.2]", lines[2]);
+				Assert.EndsWith(" FETCH 4 RFC822.HEADER", lines[3]);
+			}
+		}
+
+		/// <summary>
+		/// A server that stops sending gives empty replies, which count as success.
+		/// </summary>
+		private static string Closed(string tag, string command)
+		{
+			return null;
+		}
+
+		[Fact]
+		public void FetchClientCopesWithoutBodyStructureOrRequestEncoding()
+		{
+			using(FakeServer server = new FakeServer(Closed))
+			{
+				IMAP4 imap = TestLicense.NewClient();
+				Assert.True(imap.Connect("127.0.0.1", server.Port));
+				FetchClient client = new MailFolder(imap, "INBOX").FetchClient;
+				Assert.Empty(client.Attachments(1, IndexType.Ordinal));
+				imap.RequestEncoding = null;
+				Assert.Equal(Encoding.Default.GetBytes("caf\u00e9"), client.ToByteArray("caf\u00e9"));
+			}
+		}
+
+		[Fact]
+		public void MailFolderRenamesChildWithOneCharacterName()
+		{
+			using(FakeServer server = new FakeServer(Closed))
+			{
+				IMAP4 imap = TestLicense.NewClient();
+				Assert.True(imap.Connect("127.0.0.1", server.Port));
+				MailFolder folder = new MailFolder(imap, "INBOX");
+				folder.Delimiter = "/";
+				Assert.True(folder.Rename("a", false, "b", false));
+				string line = server.Lines(2)[1];
+				Assert.Contains(" RENAME ", line);
+				Assert.Contains("INBOX/a", line);
+				Assert.Contains("INBOX/b", line);
 			}
 		}
 	}

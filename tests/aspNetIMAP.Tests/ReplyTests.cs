@@ -130,6 +130,19 @@ namespace aspNetIMAP.Tests
 			Assert.Same(imap, folders[1].IMAP4);
 		}
 
+		/// <summary>
+		/// The date ends in the local zone's offset as a sign and four digits; tests/run sets a
+		/// zone behind UTC by hours and a half.
+		/// </summary>
+		[Fact]
+		public void ImapDateEndsInLocalOffset()
+		{
+			DateTime date = new DateTime(2024, 1, 15, 9, 30, 0);
+			TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(date);
+			string zone = (offset < TimeSpan.Zero ? "-" : "+") + offset.ToString("hhmm");
+			Assert.EndsWith(" 09:30:00 " + zone, IMAPUtility.ToIMAPDate(date), StringComparison.Ordinal);
+		}
+
 		[Fact]
 		public void FlagTypesAndSearchFlagsCombine()
 		{

@@ -186,12 +186,13 @@ namespace aspNetIMAP.Tests
 				IMAP4 imap = TestLicense.NewClient();
 				imap.Logger.InMemory = true;
 				Assert.True(imap.Connect("127.0.0.1", server.Port));
-				Assert.True(imap.Login("someone", "s3cret"));
+				// Sent as quoted strings: a space and a quote stay part of the password.
+				Assert.True(imap.Login("someone", "s3 \"cret"));
 				string[] lines = server.Lines(2);
-				Assert.EndsWith(" LOGIN someone s3cret", lines[1]);
+				Assert.EndsWith(" LOGIN \"someone\" \"s3 \\\"cret\"", lines[1]);
 				string log = imap.Logger.ToString();
 				Assert.Contains(" LOGIN ********** **********", log);
-				Assert.DoesNotContain("s3cret", log);
+				Assert.DoesNotContain("cret", log);
 				Assert.DoesNotContain("someone", log);
 			}
 		}

@@ -23,6 +23,8 @@ namespace aspNetIMAP.Tests
 			log.Writer = new StreamWriter(stream);
 			string raised = null;
 			log.WriteLogEntry += delegate(object sender, WriteLogEntryEventArgs e) { raised = e.LogEntry; };
+			// No bytes: an entry with the time alone.
+			log.WriteBytes(null, 0, 0, false);
 			log.WriteToLog("first entry");
 			log.WriteToLog("second entry");
 
