@@ -162,12 +162,12 @@ namespace aspNetIMAP
 		/// <summary>
 		/// Executes a command like the <see cref="ExecuteCommand"/> method but allows multiple parameters to be used.
 		/// </summary>
-		internal ImapResponse SendTaggedCommand(ResponseSink sCommand, params string[] sParameters)
+		internal ImapResponse SendTaggedCommand(CommandCode sCommand, params string[] sParameters)
 		{
 			// sParameters[0] must be the tag. It is both the tag matched in the reply and the
 			// first command argument, and an empty array throws IndexOutOfRangeException.
 			string sTag = sParameters[0].ToString();
-			Command sc = new Command((int)ResponseSink.Create,MessageSetSelector.Empty(),sParameters);
+			Command sc = new Command((int)CommandCode.Create,MessageSetSelector.Empty(),sParameters);
 			ImapResponse r = SendCommand(sTag,sc);
 			ImapHelper.ThrowOnCompletion(sTag,r,"Command encountered error:");
 			return r;
@@ -324,7 +324,7 @@ namespace aspNetIMAP
 		private bool Logout()
 		{
 			string sTag=ImapHelper.NextRandomDigits();
-			ImapResponse r = SendCommand(sTag,new Command((int)ResponseSink.LOGOUT,MessageSetSelector.Empty(),sTag));
+			ImapResponse r = SendCommand(sTag,new Command((int)CommandCode.LOGOUT,MessageSetSelector.Empty(),sTag));
 			// Throughout this class, HasFinalStatus returning true is treated as failure. Here
 			// that returns false and leaves IsAuthenticated unchanged.
 			if(ImapHelper.HasFinalStatus(sTag,r))
@@ -1050,7 +1050,7 @@ namespace aspNetIMAP
 		public string CheckCapabilities()
 		{
 			string sTag=ImapHelper.NextRandomDigits();
-			Command cmd = new Command((int)ResponseSink.CAPABILITY,MessageSetSelector.Empty(),sTag);
+			Command cmd = new Command((int)CommandCode.CAPABILITY,MessageSetSelector.Empty(),sTag);
 			ImapResponse r = this.SendCommand(sTag,cmd);
 			ImapHelper.ThrowOnCompletion(sTag,r,"Could not read the server capabilities because of server error:");
 			string output = r.ToString();
@@ -1156,7 +1156,7 @@ namespace aspNetIMAP
 			{
 				folderName=ImapHelper.EncodeMailboxName(folderName,m_FolderNameEncoding);
 			}
-			this.SendTaggedCommand(ResponseSink.Create,ImapHelper.NextRandomDigits(),ImapHelper.QuoteIfNeeded(folderName));
+			this.SendTaggedCommand(CommandCode.Create,ImapHelper.NextRandomDigits(),ImapHelper.QuoteIfNeeded(folderName));
 
 			if(subscribe)
 			{
@@ -1181,7 +1181,7 @@ namespace aspNetIMAP
 			// The name is always encoded here, unlike the methods that take an encodeFolderName
 			// flag.
 			path=ImapHelper.EncodeMailboxName(path,this.m_FolderNameEncoding);
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.Delete,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(path)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Delete,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(path)));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
 				throw new IMAPProtocolException(
@@ -1259,7 +1259,7 @@ namespace aspNetIMAP
 			{
 				command+="\r\n";
 			}
-			Command sc = new Command((int)ResponseSink.CUSTOM);
+			Command sc = new Command((int)CommandCode.CUSTOM);
 			sc.SetRequestText(command);
 			string output = this.SendCommand(tag,sc).ToString();
 			return output;
@@ -1280,7 +1280,7 @@ namespace aspNetIMAP
 			string sTag=ImapHelper.NextRandomDigits();
 			// Empty reference and empty pattern ask the server for its hierarchy delimiter instead
 			// of a folder list.
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(string.Empty),ImapHelper.QuoteIfNeeded(folder)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(string.Empty),ImapHelper.QuoteIfNeeded(folder)));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
 				throw new IMAPProtocolException(string.Format(ProtocolConstants.ConstantW,"An error occurred while trying to determine server folder delimiter character. This parameter is crucial for HTTPIMAP to work. Please make sure your IMAP server is configured correctly",r.ToString()));
@@ -1326,7 +1326,7 @@ namespace aspNetIMAP
 			string encodedpath=ImapHelper.EncodeMailboxName(path,this.FolderNameEncoding);
 			// This sends SELECT, so a successful check leaves that folder selected on the server
 			// and replaces any folder selected before.
-			ImapResponse r=this.SendCommand(sTag,new Command((int)ResponseSink.Select,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(encodedpath)));
+			ImapResponse r=this.SendCommand(sTag,new Command((int)CommandCode.Select,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(encodedpath)));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
 				return false;
@@ -1343,7 +1343,7 @@ namespace aspNetIMAP
 			string sTag=ImapHelper.NextRandomDigits();
 			// The path is sent unencoded, unlike the other folder methods. A name with non-ASCII
 			// characters must be passed already encoded.
-			Command cmd = new Command((int)ResponseSink.Status,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(path));
+			Command cmd = new Command((int)CommandCode.Status,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(path));
 			ImapResponse r = this.SendCommand(sTag,cmd);
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't determine the server status because of server error:");
 			string response=r.ToString();
@@ -1369,7 +1369,7 @@ namespace aspNetIMAP
 				wildcard=ProtocolConstants.ConstantL;
 			string sTag=ImapHelper.NextRandomDigits();
 			string _folderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(_folderName),ImapHelper.QuoteIfNeeded(wildcard)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(_folderName),ImapHelper.QuoteIfNeeded(wildcard)));
 			// The response text is read before the status check so the exception can include it.
 			string response=r.ToString();
 			if(ImapHelper.HasFinalStatus(sTag,r))
@@ -1386,7 +1386,7 @@ namespace aspNetIMAP
 		{
 			string sTag=ImapHelper.NextRandomDigits();
 			string unformattedResult = sTag;
-			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)ResponseSink.GetQuota,MessageSetSelector.Empty(),sTag));
+			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)CommandCode.GetQuota,MessageSetSelector.Empty(),sTag));
 			Quota q = new Quota();
 			// Server errors and parse errors both give a default Quota, so failure cannot be told
 			// apart from an empty quota. Connection errors from SendCommand still propagate.
@@ -1429,7 +1429,7 @@ namespace aspNetIMAP
 			}
 			string sTag=ImapHelper.NextRandomDigits();
 			string unformattedResult = sTag;
-			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)ResponseSink.GetQuotaRoot,MessageSetSelector.Empty(),sTag,mailFolder));
+			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)CommandCode.GetQuotaRoot,MessageSetSelector.Empty(),sTag,mailFolder));
 			try
 			{
 				ImapHelper.ThrowOnContinuation(sTag,r,"Couldn't determine the quotaroot because of server error:");
@@ -1642,7 +1642,7 @@ namespace aspNetIMAP
 			{
 				case AuthenticationType.ClearText:
 					// Both are sent as quoted strings, so spaces and quotes stay part of them.
-					Command sendcmd=new Command((int)ResponseSink.Login,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteString(username),ImapHelper.QuoteString(password));
+					Command sendcmd=new Command((int)CommandCode.Login,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteString(username),ImapHelper.QuoteString(password));
 					// Every occurrence of the quoted username and password in the log text is
 					// masked, and the bytes sent stay unchanged.
 					if(!mLogCredentialInformation)
@@ -1676,7 +1676,7 @@ namespace aspNetIMAP
 					}
 					// All three steps reuse the same tag. The server's continuation prompts end
 					// each wait because this command expects a continuation.
-					r=SendCommand(sTag,new Command((int)ResponseSink.AuthLogin,MessageSetSelector.Empty(),sTag));
+					r=SendCommand(sTag,new Command((int)CommandCode.AuthLogin,MessageSetSelector.Empty(),sTag));
 					if(ImapHelper.HasFinalStatus(sTag,r))
 					{
 						if(throwLoginException)
@@ -1686,7 +1686,7 @@ namespace aspNetIMAP
 						mIsAuthenticated=false;
 						return false;
 					}
-					sendcmd=new Command((int)ResponseSink.CUSTOM);
+					sendcmd=new Command((int)CommandCode.CUSTOM);
 					// Credentials are sent as base64 of their ResponseEncoding bytes, so "ab"
 					// becomes "YWI=".
 					string _u=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(username));
@@ -1731,7 +1731,7 @@ namespace aspNetIMAP
 		public bool Noop()
 		{
 			string sTag=ImapHelper.NextRandomDigits();
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.NoOp,MessageSetSelector.Empty(),sTag));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.NoOp,MessageSetSelector.Empty(),sTag));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
 				return false;
@@ -1789,7 +1789,7 @@ namespace aspNetIMAP
 				newFolderName=ImapHelper.EncodeMailboxName(newFolderName,m_FolderNameEncoding);
 			}
 			string sTag=ImapHelper.NextRandomDigits();
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.Rename,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(oldFolderName),ImapHelper.QuoteIfNeeded(newFolderName)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Rename,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(oldFolderName),ImapHelper.QuoteIfNeeded(newFolderName)));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
 				throw new IMAPProtocolException(
@@ -1880,7 +1880,7 @@ namespace aspNetIMAP
 			{
 				folderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
 			}
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.Subscribe,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Subscribe,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName)));
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't subscribe to folder because of server error:");
 			return true;
 		}
@@ -1892,7 +1892,7 @@ namespace aspNetIMAP
 			if(wildcard==null)
 				wildcard=ProtocolConstants.ConstantL;
 			string sTag=ImapHelper.NextRandomDigits();
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.Lsub,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName),ImapHelper.QuoteIfNeeded(wildcard)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Lsub,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName),ImapHelper.QuoteIfNeeded(wildcard)));
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't get the subscribed folders because of server error:");
 			MemoryStream ms = new MemoryStream(r.GetData());
 			StreamReader sr = new StreamReader(ms);
@@ -1923,7 +1923,7 @@ namespace aspNetIMAP
 				folderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
 			}
 			string sTag=ImapHelper.NextRandomDigits();
-			ImapResponse r = this.SendCommand(sTag,new Command((int)ResponseSink.Unsubscribe,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName)));
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Unsubscribe,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName)));
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't unsubscribe to folder because of server error:");
 			return true;
 		}

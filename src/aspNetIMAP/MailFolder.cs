@@ -755,7 +755,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.Command localData =
 
-				new aspNetMmieInternal.Command(21, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
+				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Check, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
 
 
 
@@ -797,7 +797,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.Command localData =
 
-				new aspNetMmieInternal.Command(14, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
+				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Close, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
 
 
 
@@ -1047,7 +1047,7 @@ namespace aspNetIMAP
 
 				localData =	new aspNetMmieInternal.Command(
 
-					25, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
+					(int) aspNetMmieInternal.CommandCode.Examine, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
 					aspNetMmieInternal.ImapHelper.QuoteIfNeeded(folderPath) });
 
@@ -1077,7 +1077,7 @@ namespace aspNetIMAP
 
 				localData =	new aspNetMmieInternal.Command(
 
-					9, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
+					(int) aspNetMmieInternal.CommandCode.Select, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
 					aspNetMmieInternal.ImapHelper.QuoteIfNeeded(folderPath) });
 
@@ -1523,7 +1523,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.Command localData =
 
-				new aspNetMmieInternal.Command(13, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
+				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Status, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
 				aspNetMmieInternal.ImapHelper.QuoteIfNeeded(EncodeFolderName(m_path, m_imap.FolderNameEncoding)) });
 

@@ -25,7 +25,7 @@ namespace aspNetIMAP
 		public static bool Expunge(IMAP4 imap)
 		{
 			string tag = ImapHelper.NextRandomDigits();
-			ImapResponse r = imap.SendCommand(tag, new Command((int)ResponseSink.Expunge, MessageSetSelector.Empty(), tag));
+			ImapResponse r = imap.SendCommand(tag, new Command((int)CommandCode.Expunge, MessageSetSelector.Empty(), tag));
 			CheckCompletion(tag, r, "EXPUNGE");
 			return true;
 		}
@@ -36,7 +36,7 @@ namespace aspNetIMAP
 		public bool Delete(string messageSet)
 		{
 			string tag = ImapHelper.NextRandomDigits();
-			ImapResponse r = folder.IMAP4.SendCommand(tag, new Command((int)ResponseSink.Store, MessageSetSelector.Empty(), tag, messageSet, "+FLAGS.SILENT (\\Deleted)"));
+			ImapResponse r = folder.IMAP4.SendCommand(tag, new Command((int)CommandCode.Store, MessageSetSelector.Empty(), tag, messageSet, "+FLAGS.SILENT (\\Deleted)"));
 			CheckCompletion(tag, r, "STORE");
 			return true;
 		}

@@ -38,7 +38,7 @@ namespace aspNetIMAP
 				keys.Append(" ALL");
 			}
 			string tag = ImapHelper.NextRandomDigits();
-			ImapResponse r = folder.IMAP4.SendCommand(tag, new Command((int)ResponseSink.Search, MessageSetSelector.Empty(), tag, keys.ToString().Substring(1)));
+			ImapResponse r = folder.IMAP4.SendCommand(tag, new Command((int)CommandCode.Search, MessageSetSelector.Empty(), tag, keys.ToString().Substring(1)));
 			MessageClient.CheckCompletion(tag, r, "SEARCH");
 			StringBuilder set = new StringBuilder();
 			StringReader reader = new StringReader(r.ToString());

@@ -5,10 +5,9 @@ using aspNetIMAP;
 namespace aspNetMmieInternal
 {
 	/// <summary>
-	/// The commands IMAP4 and its clients send. The numbers are part of the code: MailFolder sends
-	/// Select, Status, Close, Check and Examine by number.
+	/// The commands IMAP4 and its clients send; a Command keeps its code as a number.
 	/// </summary>
-	internal enum ResponseSink
+	internal enum CommandCode
 	{
 		CUSTOM = 0,
 		CAPABILITY = 1,
@@ -62,7 +61,7 @@ namespace aspNetMmieInternal
 		{
 			this.code = code;
 			this.selector = MessageSetSelector.Empty();
-			this.continuation = code == (int)ResponseSink.AuthLogin;
+			this.continuation = code == (int)CommandCode.AuthLogin;
 		}
 
 		public Command(int code, MessageSetSelector selector, params string[] args) : this(code)
@@ -83,11 +82,11 @@ namespace aspNetMmieInternal
 			}
 			// STATUS needs the list of items that FolderInformation reads, and GETQUOTA a quota
 			// root; the callers send neither.
-			if(code == (int)ResponseSink.Status && args.Length == 2)
+			if(code == (int)CommandCode.Status && args.Length == 2)
 			{
 				sb.Append(" (MESSAGES RECENT UIDNEXT UIDVALIDITY UNSEEN)");
 			}
-			else if(code == (int)ResponseSink.GetQuota && args.Length == 1)
+			else if(code == (int)CommandCode.GetQuota && args.Length == 1)
 			{
 				sb.Append(" \"\"");
 			}
@@ -155,7 +154,7 @@ namespace aspNetMmieInternal
 
 		internal bool IsUidSearch()
 		{
-			return code == (int)ResponseSink.Search && selector.IndexKind == IndexType.UniqueId;
+			return code == (int)CommandCode.Search && selector.IndexKind == IndexType.UniqueId;
 		}
 
 		/// <summary>
@@ -164,7 +163,7 @@ namespace aspNetMmieInternal
 		public static ImapResponse Fetch(IMAP4 imap, string tag, string messageSet, string dataItem, bool uid)
 		{
 			MessageSetSelector selector = new MessageSetSelector(messageSet, uid ? IndexType.UniqueId : IndexType.Ordinal);
-			return imap.SendCommand(tag, new Command((int)ResponseSink.Fetch, selector, tag, messageSet, dataItem));
+			return imap.SendCommand(tag, new Command((int)CommandCode.Fetch, selector, tag, messageSet, dataItem));
 		}
 	}
 }

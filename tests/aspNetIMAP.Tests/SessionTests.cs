@@ -212,11 +212,11 @@ namespace aspNetIMAP.Tests
 		[Fact]
 		public void AuthenticateLoginStepsKeepCredentialsOutOfLog()
 		{
-			Command start = new Command((int)ResponseSink.AuthLogin, MessageSetSelector.Empty(), "A1");
+			Command start = new Command((int)CommandCode.AuthLogin, MessageSetSelector.Empty(), "A1");
 			Assert.Equal("A1 AUTHENTICATE LOGIN\r\n", start.GetRequestText());
 			Assert.True(start.ExpectsContinuation());
 			// The steps as IMAP4.Login takes them.
-			Command step = new Command((int)ResponseSink.CUSTOM);
+			Command step = new Command((int)CommandCode.CUSTOM);
 			step.SetArgument("dXNlcg==");
 			step.SetRequestText("dXNlcg==\r\n");
 			step.SetLogText(step.GetLogText().Replace("dXNlcg==", "**********"));
