@@ -745,7 +745,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 			// Each command gets a fresh random tag so that its completion line can be told apart
 			// from untagged data.
@@ -753,17 +753,17 @@ namespace aspNetIMAP
 
 
 
-			aspNetMmieInternal.Command localData =
+			aspNetMmieInternal.Command command =
 
 				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Check, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
 
 
 
-			aspNetMmieInternal.ImapResponse m_state = m_imap.SendCommand(tag, localData);
+			aspNetMmieInternal.ImapResponse response = m_imap.SendCommand(tag, command);
 
 
 
-			aspNetMmieInternal.ImapHelper.ThrowOnCompletion(tag, m_state, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓛᓛᓘᓛᒉᓘᓌᓌᓞᓛᓎᓍᒉᓠᓑᓒᓕᓎᒉᓌᓑᓎᓌᓔᓙᓘᓒᓗᓝᓒᓗᓐᒉ") + m_path + aspNetMmieInternal.ResourceStrings.Decode("ᒗ"));
+			aspNetMmieInternal.ImapHelper.ThrowOnCompletion(tag, response, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓛᓛᓘᓛᒉᓘᓌᓌᓞᓛᓎᓍᒉᓠᓑᓒᓕᓎᒉᓌᓑᓎᓌᓔᓙᓘᓒᓗᓝᓒᓗᓐᒉ") + m_path + aspNetMmieInternal.ResourceStrings.Decode("ᒗ"));
 
 
 
@@ -795,13 +795,13 @@ namespace aspNetIMAP
 
 
 
-			aspNetMmieInternal.Command localData =
+			aspNetMmieInternal.Command command =
 
 				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Close, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag });
 
 
 
-			m_imap.SendCommand(tag, localData);
+			m_imap.SendCommand(tag, command);
 
 		}
 
@@ -1007,7 +1007,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 
 
@@ -1015,11 +1015,11 @@ namespace aspNetIMAP
 
 
 
-			aspNetMmieInternal.ImapResponse m_state = null;
+			aspNetMmieInternal.ImapResponse response = null;
 
-			string m_err = string.Empty;
+			string responseText = string.Empty;
 
-			aspNetMmieInternal.Command localData;
+			aspNetMmieInternal.Command command;
 
 			string folderPath = Path;
 
@@ -1045,27 +1045,27 @@ namespace aspNetIMAP
 
 			{
 
-				localData =	new aspNetMmieInternal.Command(
+				command =	new aspNetMmieInternal.Command(
 
 					(int) aspNetMmieInternal.CommandCode.Examine, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
 					aspNetMmieInternal.ImapHelper.QuoteIfNeeded(folderPath) });
 
-				m_state = m_imap.SendCommand(tag, localData);
+				response = m_imap.SendCommand(tag, command);
 
-				m_err = m_state.ToString();
+				responseText = response.ToString();
 
 
 
 				// HasFinalStatus returning true is treated as a failed SELECT or EXAMINE, and the
 				// full server reply is put into the exception text.
-				if(aspNetMmieInternal.ImapHelper.HasFinalStatus(tag, m_state))
+				if(aspNetMmieInternal.ImapHelper.HasFinalStatus(tag, response))
 
 				{
 
 					throw new IMAPProtocolException(string.Format(
 
-						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), m_err));
+						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
 
 				}
 
@@ -1075,25 +1075,25 @@ namespace aspNetIMAP
 
 			{
 
-				localData =	new aspNetMmieInternal.Command(
+				command =	new aspNetMmieInternal.Command(
 
 					(int) aspNetMmieInternal.CommandCode.Select, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
 					aspNetMmieInternal.ImapHelper.QuoteIfNeeded(folderPath) });
 
-				m_state = m_imap.SendCommand(tag, localData);
+				response = m_imap.SendCommand(tag, command);
 
-				m_err = m_state.ToString();
+				responseText = response.ToString();
 
 
 
-				if(aspNetMmieInternal.ImapHelper.HasFinalStatus(tag, m_state))
+				if(aspNetMmieInternal.ImapHelper.HasFinalStatus(tag, response))
 
 				{
 
 					throw new IMAPProtocolException(string.Format(
 
-						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), m_err));
+						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
 
 				}
 
@@ -1103,7 +1103,7 @@ namespace aspNetIMAP
 
 			// Counts, flags and permission are filled in only after a successful open; before
 			// that, MessageCount stays at -1.
-			ApplyStatusResponse(this, tag, m_err);
+			ApplyStatusResponse(this, tag, responseText);
 
 
 
@@ -1215,7 +1215,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒭᓎᓕᓒᓖᓒᓝᓎᓛ"), m_delimiter);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 			// Only the last path segment is replaced, so the parent path stays the same. For
 			// example, with delimiter "/", renaming "a/b/test" to "x" gives "a/b/x"; a path with
@@ -1301,7 +1301,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒭᓎᓕᓒᓖᓒᓝᓎᓛ"), m_delimiter);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 
 
@@ -1438,7 +1438,7 @@ namespace aspNetIMAP
 
 		{
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) this.IMAP4);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), this.IMAP4);
 
 			// The delimiter comes from the server for the whole connection and overwrites this
 			// folder's delimiter, so later path building uses it.
@@ -1464,7 +1464,7 @@ namespace aspNetIMAP
 
 		{
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
@@ -1490,7 +1490,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 
 
@@ -1521,7 +1521,7 @@ namespace aspNetIMAP
 
 
 
-			aspNetMmieInternal.Command localData =
+			aspNetMmieInternal.Command command =
 
 				new aspNetMmieInternal.Command((int) aspNetMmieInternal.CommandCode.Status, aspNetMmieInternal.MessageSetSelector.Empty(), new string[] { tag, 
 
@@ -1529,11 +1529,11 @@ namespace aspNetIMAP
 
 			// Unlike Open, there is no null check on m_imap, so a folder with no connection fails
 			// here with a NullReferenceException.
-			aspNetMmieInternal.ImapResponse m_state = m_imap.SendCommand(tag, localData);
+			aspNetMmieInternal.ImapResponse response = m_imap.SendCommand(tag, command);
 
-			aspNetMmieInternal.ImapHelper.ThrowOnCompletion(tag, m_state, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓛᓛᓘᓛᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓠᓑᓒᓕᓎᒉᓛᓎᓝᓛᓒᓎᓟᓒᓗᓐᒉᓏᓘᓕᓍᓎᓛᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒗ"));
+			aspNetMmieInternal.ImapHelper.ThrowOnCompletion(tag, response, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓛᓛᓘᓛᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓠᓑᓒᓕᓎᒉᓛᓎᓝᓛᓒᓎᓟᓒᓗᓐᒉᓏᓘᓕᓍᓎᓛᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒗ"));
 
-			string infoValues = aspNetMmieInternal.ImapHelper.ExtractValue(tag, localData.GetName(), m_state.ToString());
+			string infoValues = aspNetMmieInternal.ImapHelper.ExtractValue(tag, command.GetName(), response.ToString());
 
 			FolderInformation info = FolderInformation.FromResponse(infoValues, m_path);
 
@@ -1557,7 +1557,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 			return m_imap.Unsubscribe(m_path);
 
@@ -1645,7 +1645,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᓜᓞᓋᒯᓘᓕᓍᓎᓛ"), folderName);
 
-			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), (object) m_imap);
+			aspNetMmieInternal.ImapHelper.RequireNotNull(aspNetMmieInternal.ResourceStrings.Decode("ᒲᒶᒪᒹᒝ"), m_imap);
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
@@ -1778,14 +1778,14 @@ namespace aspNetIMAP
 
 		/// </summary>
 
-		/// <param name="obj">Folder to update</param>
+		/// <param name="folder">Folder to update</param>
 
-		internal static void ApplyStatusResponse(MailFolder obj, string tag, string m_err)
+		internal static void ApplyStatusResponse(MailFolder folder, string tag, string responseText)
 
 		{
 
 			// Does nothing for a null folder, so callers need not check first.
-			if(obj == null)
+			if(folder == null)
 
 			{
 
@@ -1798,7 +1798,7 @@ namespace aspNetIMAP
 			// Each untagged line of the SELECT or EXAMINE reply updates one field; lines that
 			// match no pattern are ignored, and fields not mentioned in the reply keep their
 			// previous values.
-			foreach(string value in aspNetMmieInternal.ImapHelper.SplitArguments(m_err))
+			foreach(string value in aspNetMmieInternal.ImapHelper.SplitArguments(responseText))
 
 			{
 
@@ -1816,20 +1816,20 @@ namespace aspNetIMAP
 
 				{
 
-					string[] emptyTest = aspNetMmieInternal.ImapHelper.SplitTokens(value);
+					string[] tokens = aspNetMmieInternal.ImapHelper.SplitTokens(value);
 
 					try
 
 					{
 
-						if(emptyTest.Length > 1)
+						if(tokens.Length > 1)
 
 						{
 
 							// The count is the second token of a line such as "* 23 EXISTS"; an
 							// unparsable number is swallowed, and the count keeps its previous
 							// value, which starts at -1 until a count is read.
-							obj.m_messageCount = int.Parse(emptyTest[1]);
+							folder.m_messageCount = int.Parse(tokens[1]);
 
 						}
 
@@ -1855,17 +1855,17 @@ namespace aspNetIMAP
 
 				{
 
-					string[] emptyTest = aspNetMmieInternal.ImapHelper.SplitTokens(value);
+					string[] tokens = aspNetMmieInternal.ImapHelper.SplitTokens(value);
 
 					try
 
 					{
 
-						if(emptyTest.Length > 1)
+						if(tokens.Length > 1)
 
 						{
 
-							obj.m_recentCount = int.Parse(emptyTest[1]);
+							folder.m_recentCount = int.Parse(tokens[1]);
 
 						}
 
@@ -1891,9 +1891,9 @@ namespace aspNetIMAP
 
 					// The number is read from inside the bracketed response code, for example
 					// "[UNSEEN 5]" gives the tokens "UNSEEN" and "5".
-					string tempstr1 = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
+					string responseCode = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
 
-					string[] tempstr2 = aspNetMmieInternal.ImapHelper.SplitTokens(tempstr1);
+					string[] codeTokens = aspNetMmieInternal.ImapHelper.SplitTokens(responseCode);
 
 
 
@@ -1901,7 +1901,7 @@ namespace aspNetIMAP
 
 					{
 
-						if(tempstr2.Length > 1)
+						if(codeTokens.Length > 1)
 
 						{
 
@@ -1909,7 +1909,7 @@ namespace aspNetIMAP
 
 							// atarts from 1.
 
-							obj.m_firstUnread = int.Parse(tempstr2[1]) - 1;
+							folder.m_firstUnread = int.Parse(codeTokens[1]) - 1;
 
 						}
 
@@ -1933,9 +1933,9 @@ namespace aspNetIMAP
 
 				{
 
-					string tempstr1 = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
+					string responseCode = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
 
-					string[] tempstr2 = aspNetMmieInternal.ImapHelper.SplitTokens(tempstr1);
+					string[] codeTokens = aspNetMmieInternal.ImapHelper.SplitTokens(responseCode);
 
 
 
@@ -1943,11 +1943,11 @@ namespace aspNetIMAP
 
 					{
 
-						if(tempstr2.Length > 1)
+						if(codeTokens.Length > 1)
 
 						{
 
-							obj.m_uniqueId = int.Parse(tempstr2[1].Trim());
+							folder.m_uniqueId = int.Parse(codeTokens[1].Trim());
 
 						}
 
@@ -1981,7 +1981,7 @@ namespace aspNetIMAP
 
 						FlagCollection flagCollection = new FlagCollection(flags);
 
-						obj.m_flags = flagCollection;
+						folder.m_flags = flagCollection;
 
 					}
 
@@ -2003,7 +2003,7 @@ namespace aspNetIMAP
 
 					{
 
-						obj.m_permanentFlags = flags;
+						folder.m_permanentFlags = flags;
 
 					}
 
@@ -2015,15 +2015,15 @@ namespace aspNetIMAP
 
 				{
 
-					string tempstr = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
+					string permission = aspNetMmieInternal.ImapHelper.ExtractFirstSection(value);
 
 
 
-					if(tempstr != string.Empty)
+					if(permission != string.Empty)
 
 					{
 
-						obj.m_permission = tempstr;
+						folder.m_permission = permission;
 
 					}
 
@@ -2035,7 +2035,7 @@ namespace aspNetIMAP
 
 			// Name is recomputed at the end so that it always matches Path after an open or
 			// refresh.
-			obj.Name = GetLeafName(obj.Path, obj.Delimiter);
+			folder.Name = GetLeafName(folder.Path, folder.Delimiter);
 
 		}
 
