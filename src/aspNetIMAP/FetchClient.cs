@@ -125,7 +125,7 @@ namespace aspNetIMAP {
 			return null;
 		}
 		public BodyStructure[] BodyStructures() {
-			return (BodyStructures(ProtocolConstants.ConstantD, IndexType.Ordinal));
+			return (BodyStructures(ProtocolConstants.AllMessages, IndexType.Ordinal));
 		}
 		public BodyStructure[] BodyStructures(string messageSet) {
 			return (BodyStructures(messageSet, IndexType.Ordinal));
@@ -254,7 +254,7 @@ namespace aspNetIMAP {
 			return msg;
 		}
 		public string[] BodySections() {
-			return BodySections(ProtocolConstants.ConstantD, IndexType.Ordinal, true);
+			return BodySections(ProtocolConstants.AllMessages, IndexType.Ordinal, true);
 		}
 		public string[] BodySections(string messageSet) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
@@ -329,7 +329,7 @@ namespace aspNetIMAP {
 			return null;
 		}
 		public Envelope[] Envelope() {
-			return Envelope(ProtocolConstants.ConstantD, IndexType.Ordinal);
+			return Envelope(ProtocolConstants.AllMessages, IndexType.Ordinal);
 		}
 		public Envelope[] Envelope(string messageSet) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
@@ -385,7 +385,7 @@ namespace aspNetIMAP {
 			return headers[0];
 		}
 		public string[] Headers() {
-			return Headers(ProtocolConstants.ConstantD, IndexType.Ordinal, false);
+			return Headers(ProtocolConstants.AllMessages, IndexType.Ordinal, false);
 		}
 		public string[] Headers(string messageSet, IndexType indexType) {
 			return Headers(messageSet, indexType, false);
@@ -605,7 +605,7 @@ namespace aspNetIMAP {
 			return rh[0];
 		}
 		public string[] PartialHeaders(int startIndex, int length) {
-			return PartialHeaders(ProtocolConstants.ConstantD, startIndex, length, IndexType.Ordinal, false);
+			return PartialHeaders(ProtocolConstants.AllMessages, startIndex, length, IndexType.Ordinal, false);
 		}
 		public string[] PartialHeaders(string messageSet, int startIndex, int length) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
@@ -772,7 +772,7 @@ namespace aspNetIMAP {
 			return BodySectionAsBinary(messageNumber, string.Empty, indexType, markAsRead);
 		}
 		public string[] MessagesAsText() {
-			return MessagesAsText(ProtocolConstants.ConstantD, IndexType.Ordinal);
+			return MessagesAsText(ProtocolConstants.AllMessages, IndexType.Ordinal);
 		}
 		public string[] MessagesAsText(string messageSet) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
@@ -1114,7 +1114,7 @@ namespace aspNetIMAP {
 			return results[0];
 		}
 		public string[] Text() {
-			return Text(ProtocolConstants.ConstantD, IndexType.Ordinal, true);
+			return Text(ProtocolConstants.AllMessages, IndexType.Ordinal, true);
 		}
 		public string[] Text(string messageSet, IndexType indexType, bool markAsRead) {
 			string[] replies = new string[0];

@@ -206,7 +206,7 @@ namespace aspNetIMAP
 			if(path != null && path.Length > 0){
 				// The name is everything after the last separator; a path with no separator, or
 				// one ending right after its last separator, uses the whole path as the name.
-				int separatorPos = path.LastIndexOf(ProtocolConstants.ConstantI);
+				int separatorPos = path.LastIndexOf(ProtocolConstants.FolderSeparator);
 				if(separatorPos > -1 && separatorPos + 1 < path.Length){
 					info.Name = path.Substring(separatorPos + 1);
 				}

@@ -298,7 +298,7 @@ namespace aspNetIMAP
 					// The greeting counts as complete once the accumulated text contains both
 					// markers. If the server closes before that, the loop ends without an
 					// exception.
-					if(all.IndexOf(ProtocolConstants.ConstantG)>-1 && all.IndexOf("OK")>-1)
+					if(all.IndexOf(ProtocolConstants.LineEnd)>-1 && all.IndexOf("OK")>-1)
 					{
 						break;
 					}
@@ -1186,7 +1186,7 @@ namespace aspNetIMAP
 			{
 				throw new IMAPProtocolException(
 					string.Format(
-						ProtocolConstants.ConstantW,
+						ProtocolConstants.ErrorMessageFormat,
 						string.Concat("Couldn't delete folder ",path,""),
 						r.ToString()
 					));
@@ -1283,7 +1283,7 @@ namespace aspNetIMAP
 			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(string.Empty),ImapHelper.QuoteIfNeeded(folder)));
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
-				throw new IMAPProtocolException(string.Format(ProtocolConstants.ConstantW,"An error occurred while trying to determine server folder delimiter character. This parameter is crucial for HTTPIMAP to work. Please make sure your IMAP server is configured correctly",r.ToString()));
+				throw new IMAPProtocolException(string.Format(ProtocolConstants.ErrorMessageFormat,"An error occurred while trying to determine server folder delimiter character. This parameter is crucial for HTTPIMAP to work. Please make sure your IMAP server is configured correctly",r.ToString()));
 			}
 			string response=r.ToString();
 			string seperator=string.Empty;
@@ -1353,12 +1353,12 @@ namespace aspNetIMAP
 
 		public MailFolderCollection FolderList()
 		{
-			return FolderList(string.Empty,ProtocolConstants.ConstantL);
+			return FolderList(string.Empty,ProtocolConstants.ListWildcard);
 		}
 
 		public MailFolderCollection FolderList(string folderName)
 		{
-			return FolderList(folderName,ProtocolConstants.ConstantL);
+			return FolderList(folderName,ProtocolConstants.ListWildcard);
 		}
 
 		public MailFolderCollection FolderList(string folderName,string wildcard)
@@ -1366,7 +1366,7 @@ namespace aspNetIMAP
 			if(folderName==null)
 				folderName=string.Empty;
 			if(wildcard==null)
-				wildcard=ProtocolConstants.ConstantL;
+				wildcard=ProtocolConstants.ListWildcard;
 			string sTag=ImapHelper.NextRandomDigits();
 			string _folderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
 			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(_folderName),ImapHelper.QuoteIfNeeded(wildcard)));
@@ -1374,7 +1374,7 @@ namespace aspNetIMAP
 			string response=r.ToString();
 			if(ImapHelper.HasFinalStatus(sTag,r))
 			{
-				throw new IMAPProtocolException(string.Format(ProtocolConstants.ConstantW,"Couldn't get the mail folders because of server error:",response));
+				throw new IMAPProtocolException(string.Format(ProtocolConstants.ErrorMessageFormat,"Couldn't get the mail folders because of server error:",response));
 			}
 			return MailFolderCollection.Parse(response,this,m_FolderNameEncoding);
 		}
@@ -1691,13 +1691,13 @@ namespace aspNetIMAP
 					// becomes "YWI=".
 					string _u=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(username));
 					sendcmd.SetArgument(_u);
-					sendcmd.SetRequestText(_u+ProtocolConstants.ConstantG);
+					sendcmd.SetRequestText(_u+ProtocolConstants.LineEnd);
 					sendcmd.SetLogText(sendcmd.GetLogText().Replace(_u,"**********"));
 					r=SendCommand(sTag,sendcmd);
 					_u=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(password));
 					sendcmd.SetArgument(_u);
 					sendcmd.SetLogText(sendcmd.GetLogText().Replace(_u,"**********"));
-					sendcmd.SetRequestText(_u+ProtocolConstants.ConstantG);
+					sendcmd.SetRequestText(_u+ProtocolConstants.LineEnd);
 					
 					// Only the reply after the password decides success. The reply to the username
 					// step is not inspected.
@@ -1794,7 +1794,7 @@ namespace aspNetIMAP
 			{
 				throw new IMAPProtocolException(
 					string.Format(
-						ProtocolConstants.ConstantW,
+						ProtocolConstants.ErrorMessageFormat,
 						"Couldn't rename folder "+oldFolderName+" to "+newFolderName+"",
 						r.ToString()
 					));
@@ -1890,7 +1890,7 @@ namespace aspNetIMAP
 			if(folderName==null)
 				folderName=string.Empty;
 			if(wildcard==null)
-				wildcard=ProtocolConstants.ConstantL;
+				wildcard=ProtocolConstants.ListWildcard;
 			string sTag=ImapHelper.NextRandomDigits();
 			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Lsub,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName),ImapHelper.QuoteIfNeeded(wildcard)));
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't get the subscribed folders because of server error:");
@@ -1900,7 +1900,7 @@ namespace aspNetIMAP
 			string currentLine;
 			while((currentLine=sr.ReadLine())!=null)
 			{
-				if(currentLine.ToLower().StartsWith(ProtocolConstants.ConstantO))
+				if(currentLine.ToLower().StartsWith(ProtocolConstants.LsubPrefix))
 				{
 					MailFolder e = MailFolder.ParseListResponse(currentLine,this.m_FolderNameEncoding);
 					e.IMAP4=this;

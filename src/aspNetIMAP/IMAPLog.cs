@@ -298,7 +298,7 @@ namespace aspNetIMAP {
 		/// </summary>
 		/// <param name="line">line to write</param>
 		public void WriteLineToLog(string line) {
-			this.AppendEntry(line + ProtocolConstants.ConstantG, true);
+			this.AppendEntry(line + ProtocolConstants.LineEnd, true);
 		}
 
 		/// <summary>

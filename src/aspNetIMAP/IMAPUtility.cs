@@ -22,10 +22,10 @@ namespace aspNetIMAP
 			string day = dateTime.ToString("dd", System.Globalization.DateTimeFormatInfo.InvariantInfo);
 			
 			int monthIndex = dateTime.Month - 1;
-			// Month is always 1 to 12, so this guard never changes the index; Keywords is read by
+			// Month is always 1 to 12, so this guard never changes the index; MonthNames is read by
 			// a zero-based month index.
 			if (monthIndex < 0 || monthIndex > 11) { monthIndex = 0; }
-			string month = ProtocolConstants.Keywords[monthIndex];
+			string month = ProtocolConstants.MonthNames[monthIndex];
 			
 			string year = dateTime.ToString("yyyy", System.Globalization.DateTimeFormatInfo.InvariantInfo);
 

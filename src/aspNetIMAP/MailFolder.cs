@@ -931,11 +931,8 @@ namespace aspNetIMAP
 
 		{
 
-			string allMessages = aspNetMmieInternal.ProtocolConstants.ConstantD;
-
-			// ConstantD is used as the message set that covers every message in the folder;
-			// messages are only flagged, and they are removed only when purge is true.
-			this.MessageClient.Delete(allMessages);
+			// Messages are only flagged, and they are removed only when purge is true.
+			this.MessageClient.Delete(aspNetMmieInternal.ProtocolConstants.AllMessages);
 
 
 
@@ -1065,7 +1062,7 @@ namespace aspNetIMAP
 
 					throw new IMAPProtocolException(string.Format(
 
-						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
+						aspNetMmieInternal.ProtocolConstants.ErrorMessageFormat, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
 
 				}
 
@@ -1093,7 +1090,7 @@ namespace aspNetIMAP
 
 					throw new IMAPProtocolException(string.Format(
 
-						aspNetMmieInternal.ProtocolConstants.ConstantW, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
+						aspNetMmieInternal.ProtocolConstants.ErrorMessageFormat, aspNetMmieInternal.ResourceStrings.Decode("ᒪᓗᒉᓎᓡᓌᓎᓙᓝᓒᓘᓗᒉᓘᓌᓌᓞᓛᓛᓎᓍᒉᓝᓛᓢᓒᓗᓐᒉᓝᓘᒉᓜᓎᓕᓎᓌᓝᒉᓝᓑᓎᒉᓖᓊᓒᓕᒉᓏᓘᓕᓍᓎᓛᒗ"), responseText));
 
 				}
 
@@ -1468,7 +1465,7 @@ namespace aspNetIMAP
 
 			aspNetMmieInternal.ImapHelper.RequireNonBlank(aspNetMmieInternal.ResourceStrings.Decode("ᒹᓊᓝᓑ"), m_path);
 
-			MailFolderCollection folders = m_imap.FolderList(m_path, aspNetMmieInternal.ProtocolConstants.ConstantL);
+			MailFolderCollection folders = m_imap.FolderList(m_path, aspNetMmieInternal.ProtocolConstants.ListWildcard);
 
 			return folders;
 
@@ -1812,7 +1809,7 @@ namespace aspNetIMAP
 
 				// The match is done on the lowercased line so that server keyword case does not
 				// matter, but numbers are parsed from the original text.
-				if(lower_value.EndsWith(aspNetMmieInternal.ProtocolConstants.ConstantJ))
+				if(lower_value.EndsWith(aspNetMmieInternal.ProtocolConstants.ExistsSuffix))
 
 				{
 
@@ -1851,7 +1848,7 @@ namespace aspNetIMAP
 
 					// (you don't really have to care about this)
 
-				else if(lower_value.EndsWith(aspNetMmieInternal.ProtocolConstants.ConstantP))
+				else if(lower_value.EndsWith(aspNetMmieInternal.ProtocolConstants.RecentSuffix))
 
 				{
 
@@ -1885,7 +1882,7 @@ namespace aspNetIMAP
 
 					// unseen message 
 
-				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.ConstantQ) > -1)
+				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.UnseenResponseCode) > -1)
 
 				{
 
@@ -1929,7 +1926,7 @@ namespace aspNetIMAP
 
 					// UID value 
 
-				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.ConstantR) > -1)
+				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.UidNextResponseCode) > -1)
 
 				{
 
@@ -1965,7 +1962,7 @@ namespace aspNetIMAP
 
 					// * FLAGS ()
 
-				else if(lower_value.StartsWith(aspNetMmieInternal.ProtocolConstants.ConstantS))
+				else if(lower_value.StartsWith(aspNetMmieInternal.ProtocolConstants.FlagsPrefix))
 
 				{
 
@@ -1991,7 +1988,7 @@ namespace aspNetIMAP
 
 					// * OK [PERMANENTFLAGS (<appropriate list> )]
 
-				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.ConstantT) > -1)
+				else if(lower_value.IndexOf(aspNetMmieInternal.ProtocolConstants.PermanentFlagsResponseCode) > -1)
 
 				{
 

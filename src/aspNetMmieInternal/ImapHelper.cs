@@ -40,14 +40,14 @@ namespace aspNetMmieInternal {
         /// </summary>
         internal static void ThrowOnContinuation(string p_tag, ImapResponse p_data, string p_commandDescription) {
             if (NoPermPattern(p_tag, p_data)) {
-                string msg = string.Format(ProtocolConstants.ConstantW, p_commandDescription, p_data.ToString());
+                string msg = string.Format(ProtocolConstants.ErrorMessageFormat, p_commandDescription, p_data.ToString());
                 throw new IMAPProtocolException(msg);
             }
         }
 
         internal static void ThrowOnCompletion(string p_tag, ImapResponse p_data, string p_commandDescription) {
             if (HasFinalStatus(p_tag, p_data)) {
-                string msg = string.Format(ProtocolConstants.ConstantW, p_commandDescription, p_data.ToString());
+                string msg = string.Format(ProtocolConstants.ErrorMessageFormat, p_commandDescription, p_data.ToString());
                 throw new IMAPProtocolException(msg);
             }
         }

@@ -24,7 +24,7 @@ namespace aspNetMmieInternal
 		/// </summary>
 		internal static readonly char[] Delimiters = new char[]{' ',':',','};
 
-		internal static readonly string ConstantD = ResourceStrings.Decode("ᒚᒣᒓ");
+		internal static readonly string AllMessages = ResourceStrings.Decode("ᒚᒣᒓ");
 		internal static readonly string ConstantE = ResourceStrings.Decode("ᑳ");
 		/// <summary>
 		/// ASCII line feed, used by SegmentReader to find line boundaries.
@@ -32,7 +32,7 @@ namespace aspNetMmieInternal
 		internal static readonly byte LineFeed = 10;
 
 		internal static readonly string ConstantF = ResourceStrings.Decode("ᑶ");
-		internal static readonly string ConstantG = ResourceStrings.Decode("ᑶᑳ");
+		internal static readonly string LineEnd = ResourceStrings.Decode("ᑶᑳ");
 		internal static readonly string ConstantH = ResourceStrings.Decode("ᒔ");
 
 		/// <summary>
@@ -41,18 +41,18 @@ namespace aspNetMmieInternal
 		internal static readonly byte[] ContinuationPrefix = new byte[]{43, 32};
 		internal static readonly byte PlusByte = 43;
 
-		internal static readonly string ConstantI = ResourceStrings.Decode("ᒘ");
-		internal static readonly string ConstantJ = ResourceStrings.Decode("ᓎᓡᓒᓜᓝᓜ");
+		internal static readonly string FolderSeparator = ResourceStrings.Decode("ᒘ");
+		internal static readonly string ExistsSuffix = ResourceStrings.Decode("ᓎᓡᓒᓜᓝᓜ");
 		internal static readonly string ConstantK = ResourceStrings.Decode("ᒲᒷᒫᒸᓁ");
-		internal static readonly string ConstantL = ResourceStrings.Decode("ᒓ");
+		internal static readonly string ListWildcard = ResourceStrings.Decode("ᒓ");
 		internal static readonly string ConstantM = ResourceStrings.Decode("ᒎ");
 		internal static readonly string ConstantN = ResourceStrings.Decode("ᒓᒉᓕᓒᓜᓝ");
-		internal static readonly string ConstantO = ResourceStrings.Decode("ᒓᒉᓕᓜᓞᓋ");
-		internal static readonly string ConstantP = ResourceStrings.Decode("ᓛᓎᓌᓎᓗᓝ");
-		internal static readonly string ConstantQ = ResourceStrings.Decode("ᓄᓞᓗᓜᓎᓎᓗ");
-		internal static readonly string ConstantR = ResourceStrings.Decode("ᓄᓞᓒᓍᓟᓊᓕᓒᓍᓒᓝᓢ");
-		internal static readonly string ConstantS = ResourceStrings.Decode("ᒓᒉᓏᓕᓊᓐᓜ");
-		internal static readonly string ConstantT = ResourceStrings.Decode("ᓄᓙᓎᓛᓖᓊᓗᓎᓗᓝᓏᓕᓊᓐᓜ");
+		internal static readonly string LsubPrefix = ResourceStrings.Decode("ᒓᒉᓕᓜᓞᓋ");
+		internal static readonly string RecentSuffix = ResourceStrings.Decode("ᓛᓎᓌᓎᓗᓝ");
+		internal static readonly string UnseenResponseCode = ResourceStrings.Decode("ᓄᓞᓗᓜᓎᓎᓗ");
+		internal static readonly string UidNextResponseCode = ResourceStrings.Decode("ᓄᓞᓒᓍᓟᓊᓕᓒᓍᓒᓝᓢ");
+		internal static readonly string FlagsPrefix = ResourceStrings.Decode("ᒓᒉᓏᓕᓊᓐᓜ");
+		internal static readonly string PermanentFlagsResponseCode = ResourceStrings.Decode("ᓄᓙᓎᓛᓖᓊᓗᓎᓗᓝᓏᓕᓊᓐᓜ");
 
 		/// <summary>
 		/// 8192 bytes per receive block.
@@ -61,9 +61,9 @@ namespace aspNetMmieInternal
 
 		internal static readonly string ConstantU = ResourceStrings.Decode("ᒽᓑᓒᓜᒉᒜᒙᒉᓍᓊᓢᒉᓎᓟᓊᓕᓞᓊᓝᓒᓘᓗᒉᓟᓎᓛᓜᓒᓘᓗᒉᓘᓏᒉᓊᓜᓙᒷᓎᓝᒲᒶᒪᒹᒉᒑᒉᓑᓝᓝᓙᒣᒘᒘᓠᓠᓠᒗᓊᓜᓙᒷᓎᓝᒲᒶᒪᒹᒗᓌᓘᓖᒉᒒᒉᓑᓊᓜᒉᓎᓡᓙᓒᓛᓎᓍᒉᓘᓗᒉ");
 		internal static readonly string ConstantV = ResourceStrings.Decode("ᒯᓘᓛᒉᓖᓘᓛᓎᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒕᒉᓎᓗᓊᓋᓕᓎᒉᓕᓘᓐᓐᓒᓗᓐᒉᓋᓢᒉᓜᓎᓝᓝᓒᓗᓐᒉᒲᒶᒪᒹᒗᒵᓘᓐᒹᓊᓝᓑᒉᓊᓗᓍᒘᓘᓛᒉᓞᓜᓒᓗᓐᒉᒲᒶᒪᒹᒗᒵᓘᓐᒲᓗᒶᓎᓖᓘᓛᓢᒗᒉᒲᓏᒉᓝᓑᓒᓜᒉᓙᓛᓘᓋᓕᓎᓖᒉᓙᓎᓛᓜᓒᓜᓝᓜᒕᒉᓙᓕᓎᓊᓜᓎᒉᓜᓎᓗᓍᒉᓝᓑᓒᓜᒉᓕᓘᓐᒕᒉᓊᓗᓍᒉᓢᓘᓞᓛᒉᓌᓘᓍᓎᒕᒉᓝᓘᒉᓜᓞᓙᓙᓘᓛᓝᒩᓊᓍᓟᓊᓗᓌᓎᓍᒲᓗᓝᓎᓕᓕᓎᓌᓝᒗᓌᓘᓖ");
-		internal static readonly string ConstantW = ResourceStrings.Decode("ᓤᒙᓦᒽᓑᓎᒉᒲᒶᒪᒹᒉᓜᓎᓛᓟᓎᓛᒉᓛᓎᓝᓞᓛᓗᓎᓍᒉᓝᓑᓎᒉᓊᓍᓍᓒᓝᓒᓘᓗᓊᓕᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒉᓄᒉᓤᒚᓦᒉᓆᒗ");
+		internal static readonly string ErrorMessageFormat = ResourceStrings.Decode("ᓤᒙᓦᒽᓑᓎᒉᒲᒶᒪᒹᒉᓜᓎᓛᓟᓎᓛᒉᓛᓎᓝᓞᓛᓗᓎᓍᒉᓝᓑᓎᒉᓊᓍᓍᓒᓝᓒᓘᓗᓊᓕᒉᓒᓗᓏᓘᓛᓖᓊᓝᓒᓘᓗᒉᓄᒉᓤᒚᓦᒉᓆᒗ");
 
-		internal static readonly string[] Keywords = new string[]{ResourceStrings.Decode("ᒳᓊᓗ"), ResourceStrings.Decode("ᒯᓎᓋ"), ResourceStrings.Decode("ᒶᓊᓛ"), ResourceStrings.Decode("ᒪᓙᓛ"), ResourceStrings.Decode("ᒶᓊᓢ"), ResourceStrings.Decode("ᒳᓞᓗ"), ResourceStrings.Decode("ᒳᓞᓕ"), ResourceStrings.Decode("ᒪᓞᓐ"), ResourceStrings.Decode("ᒼᓎᓙ"), ResourceStrings.Decode("ᒸᓌᓝ"), ResourceStrings.Decode("ᒷᓘᓟ"), ResourceStrings.Decode("ᒭᓎᓌ")};
+		internal static readonly string[] MonthNames = new string[]{ResourceStrings.Decode("ᒳᓊᓗ"), ResourceStrings.Decode("ᒯᓎᓋ"), ResourceStrings.Decode("ᒶᓊᓛ"), ResourceStrings.Decode("ᒪᓙᓛ"), ResourceStrings.Decode("ᒶᓊᓢ"), ResourceStrings.Decode("ᒳᓞᓗ"), ResourceStrings.Decode("ᒳᓞᓕ"), ResourceStrings.Decode("ᒪᓞᓐ"), ResourceStrings.Decode("ᒼᓎᓙ"), ResourceStrings.Decode("ᒸᓌᓝ"), ResourceStrings.Decode("ᒷᓘᓟ"), ResourceStrings.Decode("ᒭᓎᓌ")};
 
 		internal static string ConstantX = ResourceStrings.Decode("ᒳᓟᓡᒻᓃᒿᒔᒳᓑᓗᒛᓐᓂᒰᓚᒮᓀᒙᒻᓊᒶᒹᒔᓘᓠᒱᒽᓃᒿᓋᓑᓘᓗᓐᓌᒪᒘᓂᓏᓢᒳᒯᓗᓒᒽᒶᓀᓀᓣᒙᒹᒺᒿᒡᒵᒜᓍᒼᓀᒺᓘᓟᒭᓏᓃᒯᒘᓏᒠᓡᒵᒽᓞᒞᓑᓐᒡᒺᓛᒯᒴᒡᒠᒳᓡᓚᒟᒳᓡᓂᓓᓣᓏᒹᓌᒞᓃᓀᓀᒔᒯᒾᒪᒿᒞᒘᓔᓒᓡᒟᓂᒮᒜᓜᓗᓜᓃᓑᒶᓠᓛᒢᓊᓁᒽᒳᓣᒽᒷᒳᓁᓁᓁᓋᒞᒷᒘᓟᓓᓜᒯᒱᒾᓀᒪᓚᓒᒼᓖᒳᒞᓊᓁᓢᒺᓜᒬᓛᓌᓙᒜᓟᓍᓎᒚᓟᒬᓗᓋᓣᒾᓣᒘᓕᓖᓝᓛᓢᓛᒮᒿᓓᒹᓠᒴᒵᓛᒪᒮᓔᒺᒺᒠᓊᒪᒰᓘᒹᓘᓓᓔᓠᓝᓍᒾᓃᒬᓟᒚᒱᒽᓒᒿᒺᒚᓢᒪᒯᓣᒮᓕᓣᓊᓌᓡᓚᓃᓜᓙᒚᒸᓜᒳᒟᓢᓁᓋᒸᓏᓊᓛᓔᒾᓔᒻᒶᒸᓓᓊᒱᒡᓟᓞᓓᒱᒠᒔᒾᓋᓐᒸᒢᓞᓏᒫᒘᒬᓖᒹᓓᒺᓐᒔᒮᓏᒪᓜᓗᒼᓙᓚᒱᓎᓠᓎᒷᓁᒰᒰᒽᓗᒠᓒᒟᒴᒔᓛᒞᒚᒰᒲᓖᓐᓠᒢᓐᓝᒰᒘᒪᒽᒟᓞᓛᒶᓃᓋᓌᒶᓞᒙᓘᓕᓃᒴᒛᓃᓛᓘᒶᒭᓖᒔᓍᒔᓑᒷᓕᒷᓊᒰᒺᒦᒦ");
 	}
@@ -276,7 +276,7 @@ namespace aspNetMmieInternal
 
 		internal static readonly Regex DigitPattern = new Regex(ResourceStrings.Decode("ᓅᓜᒔ"));
 
-		internal static readonly Regex SeparatorPattern = new Regex(ProtocolConstants.ConstantG);
+		internal static readonly Regex SeparatorPattern = new Regex(ProtocolConstants.LineEnd);
 
 		internal static readonly Regex HeaderPattern = new Regex(
 			ResourceStrings.Decode("ᓊᓙᓙᓎᓗᓍᓞᓒᓍᓅᓜᒔᒑᒨᒥᓞᓒᓍᓟᓊᓕᓒᓍᓒᓝᓢᒧᓅᓍᒔᒒᓅᓜᒔᒑᒨᒥᓞᓒᓍᓖᓎᓜᓜᓊᓐᓎᒧᓅᓍᒔᒒ"),
