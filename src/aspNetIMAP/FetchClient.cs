@@ -218,7 +218,7 @@ namespace aspNetIMAP {
 						// smaller positive value replaces the computed length, so trailing
 						// protocol text is cut off, while a larger or missing one leaves the
 						// computed length alone.
-						int possibleLength = ImapHelper.ExtractStatusNumber(strInfoBeforeBodyData);
+						int possibleLength = ImapHelper.ExtractLiteralLength(strInfoBeforeBodyData);
 						if(possibleLength > 0 && possibleLength < actualBodyLength) {
 							actualBodyLength = possibleLength;
 						}

@@ -609,16 +609,16 @@ namespace aspNetIMAP {
       return retval;
     }
     private static int GetSize(string response) {
-      int retval = PatternCache.ExtractGroupInt(response, PatternCache.IndexPattern, "SIZE");
+      int retval = PatternCache.ExtractGroupInt(response, PatternCache.SizePattern, "SIZE");
       return retval;
     }
     private static int GetUid(string response) {
-      int retval = PatternCache.ExtractGroupInt(response, PatternCache.DatePattern, "UID");
+      int retval = PatternCache.ExtractGroupInt(response, PatternCache.UidPattern, "UID");
       return retval;
     }
     private static DateTime GetInternalDateTime(string response) {
       DateTime retval = DateTime.MinValue;
-      Match m = PatternCache.NumberPattern.Match(response);
+      Match m = PatternCache.InternalDatePattern.Match(response);
       // Returns MinValue when the pattern finds no internaldate group.
       if (m != null) {
         Group g = m.Groups["internaldate"];
@@ -630,7 +630,7 @@ namespace aspNetIMAP {
     }
     private static FlagCollection GetFlags(string response, int uid) {
       FlagCollection retval = new FlagCollection();
-      Match m = PatternCache.SpacePattern.Match(response);
+      Match m = PatternCache.FlagsPattern.Match(response);
       if (m != null) {
         Group oneOrMore = m.Groups["flags"];
         if (oneOrMore != null && oneOrMore.Value != null && oneOrMore.Value.Length > 0) {

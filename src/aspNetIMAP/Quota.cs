@@ -124,11 +124,11 @@ namespace aspNetIMAP {
 				}
 			}
 			// With no quota data matched, only Root is set and all counts stay -1.
-			string quotaResponse = PatternCache.LiteralPattern.Match(response).Value.Trim();
+			string quotaResponse = PatternCache.QuotaPattern.Match(response).Value.Trim();
 			if (quotaResponse.Length == 0) {
 				return retval;
 			}
-			MatchCollection mc = PatternCache.FetchPattern.Matches(quotaResponse);
+			MatchCollection mc = PatternCache.QuotaResourcePattern.Matches(quotaResponse);
 			string type;
 			foreach (Match m in mc) {
 				// Resource names are compared in lowercase, so the keys they are checked against

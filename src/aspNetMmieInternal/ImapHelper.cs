@@ -276,7 +276,7 @@ namespace aspNetMmieInternal {
         }
 
         internal static string[] SplitTokens(string p_source) {
-            return PatternCache.DigitPattern.Split(p_source);
+            return PatternCache.TokenSeparatorPattern.Split(p_source);
         }
 
         internal static string[] SplitArguments(string p_source) {
@@ -510,14 +510,14 @@ namespace aspNetMmieInternal {
             return sb.ToString();
         }
 
-        public static int ExtractStatusNumber(string p_responseData) {
+        public static int ExtractLiteralLength(string p_responseData) {
             int retSize = -1;
             if (p_responseData == null) {
                 return retSize;
             }
             // Regex.Match never returns null. A failed match gives an empty group value, so
             // int.Parse throws and the result falls back to -1.
-            Match m = PatternCache.FlagPattern.Match(p_responseData);
+            Match m = PatternCache.LiteralLengthPattern.Match(p_responseData);
             if (m != null) {
                 string sz = m.Groups[ResourceStrings.Get("ᓕᓒᓝᓎᓛᓊᓕᒵᓎᓗᓐᓝᓑ")].Value;
                 try {
@@ -539,7 +539,7 @@ namespace aspNetMmieInternal {
             // so the result never holds a BodyStructure built from an empty string.
             p_bodyStructure = rxItemCleanup.Replace(p_bodyStructure, string.Empty);
 
-            string[] bsItems = PatternCache.AddressPattern.Split(p_bodyStructure);
+            string[] bsItems = PatternCache.BodyStructureSeparatorPattern.Split(p_bodyStructure);
             ArrayList stList = new ArrayList();
             if (bsItems != null && bsItems.Length > 0) {
                 for (int i = 0; i < bsItems.Length; i++) {

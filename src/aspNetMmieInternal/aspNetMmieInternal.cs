@@ -135,7 +135,7 @@ namespace aspNetMmieInternal
 		}
 
 		/// <summary>
-		/// Returns one number per non-empty token whose IndexPattern match has a non-empty group. A
+		/// Returns one number per non-empty token whose SizePattern match has a non-empty group. A
 		/// token that does not parse as Int32, including one that overflows, yields -1 in its slot.
 		/// When nothing is found, the result is the single-element array {-1} rather than an empty
 		/// array.
@@ -146,7 +146,7 @@ namespace aspNetMmieInternal
 
 			ArrayList byteList = new ArrayList();
 
-			Regex r = PatternCache.IndexPattern;
+			Regex r = PatternCache.SizePattern;
 					
 			for (int i= 0;i<stringBlockArray.Length;i++) 
 			{
@@ -274,7 +274,7 @@ namespace aspNetMmieInternal
 			return rValue;
 		}
 
-		internal static readonly Regex DigitPattern = new Regex(ResourceStrings.Decode("ᓅᓜᒔ"));
+		internal static readonly Regex TokenSeparatorPattern = new Regex(ResourceStrings.Decode("ᓅᓜᒔ"));
 
 		internal static readonly Regex SeparatorPattern = new Regex(ProtocolConstants.LineEnd);
 
@@ -286,7 +286,7 @@ namespace aspNetMmieInternal
 			ResourceStrings.Decode("ᒑᒨᒥᓖᓎᓜᓜᓊᓐᓎᒲᓍᒧᓅᓍᒓᒒᒉᓅᓜᒓᒉᓏᓎᓝᓌᓑᒉᓅᓜᒓᒉᓅᒑᓄᓇᓏᓆᒓᓏᓕᓊᓐᓜᓅᓜᒓᓅᒑᒉᒑᒨᒥᓏᓕᓊᓐᓜᒧᓄᓇᒒᓆᒓᒒᒉᓅᒒᒗᒓᓅᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
 
-		internal static readonly Regex AddressPattern = new Regex(
+		internal static readonly Regex BodyStructureSeparatorPattern = new Regex(
 			ResourceStrings.Decode("ᓇᓅᒓᓅᓜᒔᓅᓍᒔᓅᓜᒔᒯᒮᒽᒬᒱ"),
 			RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.ExplicitCapture | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
@@ -306,19 +306,19 @@ namespace aspNetMmieInternal
 			ResourceStrings.Decode("ᓅᒑᓄᓇᒒᓆᒓᒨᒑᒨᒥᓌᓘᓞᓗᓝᒧᓅᓍᒔᒒᓅᓜᒔᒑᒨᒥᓜᓙᓊᓌᓎᒧᓅᓍᒔᒒᓅᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		public static Regex FlagPattern = new Regex(
+		public static Regex LiteralLengthPattern = new Regex(
 			ResourceStrings.Decode("ᓤᒑᒨᒥᓕᓒᓝᓎᓛᓊᓕᒵᓎᓗᓐᓝᓑᒧᓅᓍᒔᒒᓦᓅᓜᒓᒍ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		internal static Regex LiteralPattern = new Regex(
+		internal static Regex QuotaPattern = new Regex(
 			ResourceStrings.Decode("ᓅᒑᓄᓇᒒᓆᒓᒨᓅᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		internal static Regex FetchPattern = new Regex(
+		internal static Regex QuotaResourcePattern = new Regex(
 			ResourceStrings.Decode("ᒑᒉᒑᒨᒥᓝᓢᓙᓎᒧᒼᓝᓘᓛᓊᓐᓎᓥᒶᓎᓜᓜᓊᓐᓎᒒᓅᓜᒔᒉᒉᒉᒑᒨᒥᓞᓜᓎᓍᒧᓅᓍᒔᒒᓅᓜᒓᒉᒑᒨᒥᓝᓘᓝᓊᓕᒧᓅᓍᒔᒒᒨᒉᒉᓅᓜᒓᒉᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		internal static Regex IndexPattern = new Regex(
+		internal static Regex SizePattern = new Regex(
 			ResourceStrings.Decode("ᒻᒯᒬᒡᒛᒛᓅᒗᒼᓒᓣᓎᓅᓜᒔᒑᒨᒥᓜᓒᓣᓎᒧᓅᓍᒔᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
@@ -338,15 +338,15 @@ namespace aspNetMmieInternal
 			ResourceStrings.Decode("ᓇᓅᓍᒔᓅᓜᒔᓘᓔᓅᓜᒔᒗᒓᒨᒑᓌᓘᓖᓙᓕᓎᓝᓎᓍᓥᓏᓒᓗᓒᓜᓑᓎᓍᒒᒨ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
-		public static Regex DatePattern = new Regex(
+		public static Regex UidPattern = new Regex(
 			ResourceStrings.Decode("ᓞᓒᓍᓅᓜᒔᒑᒨᒥᓞᓒᓍᒧᓅᓍᒔᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		public static Regex NumberPattern = new Regex(
+		public static Regex InternalDatePattern = new Regex(
 			ResourceStrings.Decode("ᒲᒷᒽᒮᒻᒷᒪᒵᒭᒪᒽᒮᒉᓅᓜᒓᒋᒑᒨᒥᓒᓗᓝᓎᓛᓗᓊᓕᓍᓊᓝᓎᒧᓄᓇᒋᓆᒔᒒᒋ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 
-		public static Regex SpacePattern = new Regex(
+		public static Regex FlagsPattern = new Regex(
 			ResourceStrings.Decode("ᓏᓕᓊᓐᓜᓅᓜᒓᓅᒑᒑᒨᒥᓏᓕᓊᓐᓜᒧᓄᓇᒒᓆᒓᒒᓅᒒ"),
 			RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.IgnorePatternWhitespace);
 	}
