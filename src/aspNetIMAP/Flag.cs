@@ -52,27 +52,27 @@ namespace aspNetIMAP
 			if(flag != null && flag.Trim().Length > 0){
 				// Matching ignores case and surrounding spaces, and a marker prefix is stripped
 				// first, so the prefixed and bare forms of a system flag are treated alike.
-				string f = flag.ToLower().Replace(ResourceStrings.ᐁ("ᓅ"),string.Empty).Trim();
+				string f = flag.ToLower().Replace(ResourceStrings.Decode("ᓅ"),string.Empty).Trim();
 
 				// The caller's original text is kept as the value, so it is returned unchanged
 				// even when the type is recognised.
 				m_Value = flag;
-				if(f == ResourceStrings.ᐁ("ᓊᓗᓜᓠᓎᓛᓎᓍ")){
+				if(f == ResourceStrings.Decode("ᓊᓗᓜᓠᓎᓛᓎᓍ")){
 					m_FlagType = FlagTypes.Answered;
 				}
-				else if(f == ResourceStrings.ᐁ("ᓍᓎᓕᓎᓝᓎᓍ")){
+				else if(f == ResourceStrings.Decode("ᓍᓎᓕᓎᓝᓎᓍ")){
 					m_FlagType = FlagTypes.Deleted;
 				}
-				else if(f == ResourceStrings.ᐁ("ᓍᓛᓊᓏᓝ")){
+				else if(f == ResourceStrings.Decode("ᓍᓛᓊᓏᓝ")){
 					m_FlagType = FlagTypes.Draft;
 				}
-				else if(f == ResourceStrings.ᐁ("ᓏᓕᓊᓐᓐᓎᓍ")){
+				else if(f == ResourceStrings.Decode("ᓏᓕᓊᓐᓐᓎᓍ")){
 					m_FlagType = FlagTypes.Flagged;
 				}
-				else if(f == ResourceStrings.ᐁ("ᓛᓎᓌᓎᓗᓝ")){
+				else if(f == ResourceStrings.Decode("ᓛᓎᓌᓎᓗᓝ")){
 					m_FlagType = FlagTypes.Recent;
 				}
-				else if(f == ResourceStrings.ᐁ("ᓜᓎᓎᓗ")){
+				else if(f == ResourceStrings.Decode("ᓜᓎᓎᓗ")){
 					m_FlagType = FlagTypes.Seen;
 				}
 				else{
@@ -95,27 +95,27 @@ namespace aspNetIMAP
 			switch(flag)
 			{
 				case FlagTypes.Answered:
-					m_Value = ResourceStrings.ᐁ("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
+					m_Value = ResourceStrings.Decode("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
 					break;
 
 				case FlagTypes.Deleted:
-					m_Value = ResourceStrings.ᐁ("ᓅᓍᓎᓕᓎᓝᓎᓍ");
+					m_Value = ResourceStrings.Decode("ᓅᓍᓎᓕᓎᓝᓎᓍ");
 					break;
 
 				case FlagTypes.Draft:
-					m_Value = ResourceStrings.ᐁ("ᓅᓍᓛᓊᓏᓝ");
+					m_Value = ResourceStrings.Decode("ᓅᓍᓛᓊᓏᓝ");
 					break;
 
 				case FlagTypes.Flagged:
-					m_Value = ResourceStrings.ᐁ("ᓅᓏᓕᓊᓐᓐᓎᓍ");
+					m_Value = ResourceStrings.Decode("ᓅᓏᓕᓊᓐᓐᓎᓍ");
 					break;
 
 				case FlagTypes.Recent:
-					m_Value = ResourceStrings.ᐁ("ᓅᓛᓎᓌᓎᓗᓝ");
+					m_Value = ResourceStrings.Decode("ᓅᓛᓎᓌᓎᓗᓝ");
 					break;
 
 				case FlagTypes.Seen:
-					m_Value = ResourceStrings.ᐁ("ᓅᓜᓎᓎᓗ");
+					m_Value = ResourceStrings.Decode("ᓅᓜᓎᓎᓗ");
 					break;
 
 				default:
@@ -145,27 +145,27 @@ namespace aspNetIMAP
 			switch(m_FlagType)
 			{
 				case FlagTypes.Answered:
-					retVal = ResourceStrings.ᐁ("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
+					retVal = ResourceStrings.Decode("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
 					break;
 
 				case FlagTypes.Deleted:
-					retVal = ResourceStrings.ᐁ("ᓅᓍᓎᓕᓎᓝᓎᓍ");
+					retVal = ResourceStrings.Decode("ᓅᓍᓎᓕᓎᓝᓎᓍ");
 					break;
 
 				case FlagTypes.Draft:
-					retVal = ResourceStrings.ᐁ("ᓅᓍᓛᓊᓏᓝ");
+					retVal = ResourceStrings.Decode("ᓅᓍᓛᓊᓏᓝ");
 					break;
 
 				case FlagTypes.Flagged:
-					retVal = ResourceStrings.ᐁ("ᓅᓏᓕᓊᓐᓐᓎᓍ");
+					retVal = ResourceStrings.Decode("ᓅᓏᓕᓊᓐᓐᓎᓍ");
 					break;
 
 				case FlagTypes.Recent:
-					retVal = ResourceStrings.ᐁ("ᓅᓛᓎᓌᓎᓗᓝ");
+					retVal = ResourceStrings.Decode("ᓅᓛᓎᓌᓎᓗᓝ");
 					break;
 
 				case FlagTypes.Seen:
-					retVal = ResourceStrings.ᐁ("ᓅᓜᓎᓎᓗ");
+					retVal = ResourceStrings.Decode("ᓅᓜᓎᓎᓗ");
 					break;
 
 				case FlagTypes.Unknown:
@@ -188,7 +188,7 @@ namespace aspNetIMAP
 		{
 			string retVal = string.Empty;
 			foreach(FlagTypes flag in flags){
-				retVal += FlagTypeToText(flag) + ResourceStrings.ᐁ("ᒉ");
+				retVal += FlagTypeToText(flag) + ResourceStrings.Decode("ᒉ");
 			}
 
 			return retVal.Trim();
@@ -200,27 +200,27 @@ namespace aspNetIMAP
 			switch(f)
 			{
 				case FlagTypes.Answered:
-					val = ResourceStrings.ᐁ("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
+					val = ResourceStrings.Decode("ᓅᓊᓗᓜᓠᓎᓛᓎᓍ");
 					break;
 
 				case FlagTypes.Deleted:
-					val = ResourceStrings.ᐁ("ᓅᓍᓎᓕᓎᓝᓎᓍ");
+					val = ResourceStrings.Decode("ᓅᓍᓎᓕᓎᓝᓎᓍ");
 					break;
 
 				case FlagTypes.Draft:
-					val = ResourceStrings.ᐁ("ᓅᓍᓛᓊᓏᓝ");
+					val = ResourceStrings.Decode("ᓅᓍᓛᓊᓏᓝ");
 					break;
 
 				case FlagTypes.Flagged:
-					val = ResourceStrings.ᐁ("ᓅᓏᓕᓊᓐᓐᓎᓍ");
+					val = ResourceStrings.Decode("ᓅᓏᓕᓊᓐᓐᓎᓍ");
 					break;
 
 				case FlagTypes.Recent:
-					val = ResourceStrings.ᐁ("ᓅᓛᓎᓌᓎᓗᓝ");
+					val = ResourceStrings.Decode("ᓅᓛᓎᓌᓎᓗᓝ");
 					break;
 
 				case FlagTypes.Seen:
-					val = ResourceStrings.ᐁ("ᓅᓜᓎᓎᓗ");
+					val = ResourceStrings.Decode("ᓅᓜᓎᓎᓗ");
 					break;
 
 				// Unknown or any other type yields an empty string.

@@ -148,9 +148,9 @@ namespace aspNetIMAP
 					for(int i=0;i<infoParts.Length - 1;i++){
 						string name = infoParts[i].ToLower();
 						string val = infoParts[i+1];
-						infoRetVal.AppendFormat(ResourceStrings.ᐁ("ᓤᒙᓦᒣᒉᓤᒚᓦᑶᑳ"),infoParts[i],infoParts[i+1]);
+						infoRetVal.AppendFormat(ResourceStrings.Decode("ᓤᒙᓦᒣᒉᓤᒚᓦᑶᑳ"),infoParts[i],infoParts[i+1]);
 
-						if(name == ResourceStrings.ᐁ("ᓖᓎᓜᓜᓊᓐᓎᓜ")){
+						if(name == ResourceStrings.Decode("ᓖᓎᓜᓜᓊᓐᓎᓜ")){
 							// A value that does not parse as an integer is ignored and the count
 							// stays 0.
 							try{
@@ -159,26 +159,26 @@ namespace aspNetIMAP
 							catch{
 							}
 						}
-						else if(name == ResourceStrings.ᐁ("ᓛᓎᓌᓎᓗᓝ")){
+						else if(name == ResourceStrings.Decode("ᓛᓎᓌᓎᓗᓝ")){
 							try{
 								info.Recent = int.Parse(val);
 							}
 							catch{
 							}
 						}
-						else if(name == ResourceStrings.ᐁ("ᓞᓒᓍᓗᓎᓡᓝ")){
+						else if(name == ResourceStrings.Decode("ᓞᓒᓍᓗᓎᓡᓝ")){
 							// The next UID and validity are kept as text, so no range or format
 							// check is applied to them.
 							info.UidNext = val;
 						}
-						else if(name == ResourceStrings.ᐁ("ᓞᓒᓍᓟᓊᓕᓒᓍᓒᓝᓢ")){
+						else if(name == ResourceStrings.Decode("ᓞᓒᓍᓟᓊᓕᓒᓍᓒᓝᓢ")){
 							info.UidVAlidity = val;
 						}
-						else if(name == ResourceStrings.ᐁ("ᓞᓗᓜᓎᓎᓗ")){
+						else if(name == ResourceStrings.Decode("ᓞᓗᓜᓎᓎᓗ")){
 							try{
                                 // A value with a separator holds the unseen count before it and
                                 // the first unseen message number after it.
-                                int ind = val.IndexOf(ResourceStrings.ᐁ("ᒗ"));
+                                int ind = val.IndexOf(ResourceStrings.Decode("ᒗ"));
                                 if (ind == -1)
                                 {
                                     info.Unseen = int.Parse(val);

@@ -41,11 +41,11 @@ namespace aspNetMmieInternal
 		/// </summary>
 		private int negotiationStep = 0;
 		private bool useProxy = false;
-		private string proxyPassword = ResourceStrings.ᐁ("");
+		private string proxyPassword = ResourceStrings.Decode("");
 		private IMAPProxyType proxyType = IMAPProxyType.None;
 		private IMAPProxyAuthentication proxyAuthentication = IMAPProxyAuthentication.None;
-		private string proxyRemoteHost = ResourceStrings.ᐁ("");
-		private string userId = ResourceStrings.ᐁ("");
+		private string proxyRemoteHost = ResourceStrings.Decode("");
+		private string userId = ResourceStrings.Decode("");
 		private bool useRemoteHostName = false;
 
 		public ProxySocket(AddressFamily addressFamily, SocketType socketType, ProtocolType protocolType)
@@ -191,27 +191,27 @@ namespace aspNetMmieInternal
 			// remoteEP.
 			if (GetUseProxy() & GetProxyType() != IMAPProxyType.None && socket.ProtocolType == ProtocolType.Tcp)
 			{
-				Log(ResourceStrings.ᐁ("ᒬᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓎᓗᓍᓙᓘᓒᓗᓝᒉ") + GetProxyEndPoint().ToString());
+				Log(ResourceStrings.Decode("ᒬᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓎᓗᓍᓙᓘᓒᓗᓝᒉ") + GetProxyEndPoint().ToString());
 				try
 				{
 					socket.Connect(GetProxyEndPoint());
 				}
 				catch (Exception ex)
 				{
-					throw new IMAPProxyException(ResourceStrings.ᐁ("ᒾᓗᓊᓋᓕᓎᒉᓝᓘᒉᓌᓘᓗᓝᓊᓌᓝᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒗᒉᒹᓕᓎᓊᓜᓎᒉᓌᓑᓎᓌᓔᒉᓝᓑᓎᒉᒲᒶᒪᒹᒗᒹᓛᓘᓡᓢᒉᒼᓎᓛᓟᓎᓛᒉᓊᓗᓍᒉᒹᓘᓛᓝᒉᓙᓛᓘᓙᓎᓛᓝᓒᓎᓜᒉᓄ") + GetProxyEndPoint().ToString() + ResourceStrings.ᐁ("ᓆᒗ"), ex);
+					throw new IMAPProxyException(ResourceStrings.Decode("ᒾᓗᓊᓋᓕᓎᒉᓝᓘᒉᓌᓘᓗᓝᓊᓌᓝᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒗᒉᒹᓕᓎᓊᓜᓎᒉᓌᓑᓎᓌᓔᒉᓝᓑᓎᒉᒲᒶᒪᒹᒗᒹᓛᓘᓡᓢᒉᒼᓎᓛᓟᓎᓛᒉᓊᓗᓍᒉᒹᓘᓛᓝᒉᓙᓛᓘᓙᓎᓛᓝᓒᓎᓜᒉᓄ") + GetProxyEndPoint().ToString() + ResourceStrings.Decode("ᓆᒗ"), ex);
 				}
 				int replyLength;
 				byte[] request = null;
 				if (GetProxyType() == IMAPProxyType.Socks4)
 				{
-					Log(ResourceStrings.ᐁ("ᒬᓘᓗᓗᓎᓌᓝᓎᓍᒉᓝᓘᒉᒼᓘᓌᓔᓜᒝᒉᓙᓛᓘᓡᓢ"));
+					Log(ResourceStrings.Decode("ᒬᓘᓗᓗᓎᓌᓝᓎᓍᒉᓝᓘᒉᒼᓘᓌᓔᓜᒝᒉᓙᓛᓘᓡᓢ"));
 					replyLength = BuildSocks4Request(ref request);
 					CheckSocks4Reply(SendAndReceive(request, replyLength));
 					return;
 				}
 				if (GetProxyType() == IMAPProxyType.Socks5)
 				{
-					Log(ResourceStrings.ᐁ("ᒬᓘᓗᓗᓎᓌᓝᓎᓍᒉᓝᓘᒉᒼᓘᓌᓔᓜᒞᒉᓙᓛᓘᓡᓢᑶᑳ"));
+					Log(ResourceStrings.Decode("ᒬᓘᓗᓗᓎᓌᓝᓎᓍᒉᓝᓘᒉᒼᓘᓌᓔᓜᒞᒉᓙᓛᓘᓡᓢᑶᑳ"));
 					replyLength = BuildSocks5Request(ref request);
 					// A build result of 0 ends the handshake, which happens after the connect
 					// request.
@@ -225,7 +225,7 @@ namespace aspNetMmieInternal
 			}
 			else
 			{
-				Log(ResourceStrings.ᐁ("ᒑᒷᓘᒉᓙᓛᓘᓡᓢᒉᓞᓜᓎᓍᒗᒒᑶᑳ"));
+				Log(ResourceStrings.Decode("ᒑᒷᓘᒉᓙᓛᓘᓡᓢᒉᓞᓜᓎᓍᒗᒒᑶᑳ"));
 				socket.Connect(remoteEP);
 			}
 		}
@@ -379,7 +379,7 @@ namespace aspNetMmieInternal
 					buffer[GetUserId().Length + 9 + ProxyRemoteHost.Length] = 0;
 				}
 				request = buffer;
-				LogBytes(buffer, ResourceStrings.ᐁ("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
+				LogBytes(buffer, ResourceStrings.Decode("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
 				// A SOCKS4 reply is always 8 bytes; only one round is sent.
 				return 8;
 			}
@@ -390,12 +390,12 @@ namespace aspNetMmieInternal
 		{
 			if (reply[0] != 0)
 			{
-				throw new IMAPProxyException(ResourceStrings.ᐁ("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
+				throw new IMAPProxyException(ResourceStrings.Decode("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
 			}
 			// 90 means the request was granted.
 			if (reply[1] != 90)
 			{
-				throw new IMAPProxyException(ResourceStrings.ᐁ("ᒽᓑᓎᒉᒹᓛᓘᓡᓢᒉᓛᓎᓚᓞᓎᓜᓝᒉᓠᓊᓜᒉᓛᓎᓓᓎᓌᓝᓎᓍᒉᓘᓛᒉᓏᓊᓒᓕᓎᓍ"));
+				throw new IMAPProxyException(ResourceStrings.Decode("ᒽᓑᓎᒉᒹᓛᓘᓡᓢᒉᓛᓎᓚᓞᓎᓜᓝᒉᓠᓊᓜᒉᓛᓎᓓᓎᓌᓝᓎᓍᒉᓘᓛᒉᓏᓊᓒᓕᓎᓍ"));
 			}
 		}
 
@@ -423,7 +423,7 @@ namespace aspNetMmieInternal
 				{
 					buffer[3] = 2;
 				}
-				LogBytes(buffer, ResourceStrings.ᐁ("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
+				LogBytes(buffer, ResourceStrings.Decode("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
 				request = buffer;
 				// The method-selection reply is 2 bytes: version and chosen method.
 				return 2;
@@ -478,7 +478,7 @@ namespace aspNetMmieInternal
 					buffer[buffer.Length - 2] = (byte)(((IPEndPoint)GetTargetEndPoint()).Port / 256);
 					buffer[buffer.Length - 1] = (byte)(((IPEndPoint)GetTargetEndPoint()).Port % 256);
 					request = buffer;
-					LogBytes(buffer, ResourceStrings.ᐁ("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
+					LogBytes(buffer, ResourceStrings.Decode("ᒭᓊᓝᓊᒉᓌᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓜᓎᓛᓟᓎᓛᒉ"));
 					// 10 bytes is the reply size when the proxy answers with an IPv4 bound
 					// address.
 					return 10;
@@ -496,11 +496,11 @@ namespace aspNetMmieInternal
 			{
 				if (reply[1] == 255)
 				{
-					throw new IMAPProxyException(ResourceStrings.ᐁ("ᒽᓑᓎᒉᓜᓎᓕᓎᓌᓝᓎᓍᒉᓊᓞᓝᓑᓎᓗᓝᓒᓌᓊᓝᓒᓘᓗᒉᓖᓎᓝᓑᓘᓍᒉᓠᓊᓜᒉᓗᓘᓝᒉᓊᓌᓌᓎᓙᓝᓎᓍ"));
+					throw new IMAPProxyException(ResourceStrings.Decode("ᒽᓑᓎᒉᓜᓎᓕᓎᓌᓝᓎᓍᒉᓊᓞᓝᓑᓎᓗᓝᓒᓌᓊᓝᓒᓘᓗᒉᓖᓎᓝᓑᓘᓍᒉᓠᓊᓜᒉᓗᓘᓝᒉᓊᓌᓌᓎᓙᓝᓎᓍ"));
 				}
 				if (reply[1] != 0 && reply[1] != 2)
 				{
-					throw new IMAPProxyException(ResourceStrings.ᐁ("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
+					throw new IMAPProxyException(ResourceStrings.Decode("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
 				}
 				// Stores the method the proxy chose, so step 2 takes the authentication branch
 				// only if it chose the code matching UsernamePassword.
@@ -520,11 +520,11 @@ namespace aspNetMmieInternal
 			{
 				if (reply[0] != 5)
 				{
-					throw new IMAPProxyException(ResourceStrings.ᐁ("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
+					throw new IMAPProxyException(ResourceStrings.Decode("ᒾᓗᓔᓗᓘᓠᓗᒉᒹᓛᓘᓡᓢᒉᒮᓛᓛᓘᓛ"));
 				}
 				if (reply[1] != 0)
 				{
-					throw new IMAPProxyException(ResourceStrings.ᐁ("ᒽᓑᓎᒉᒹᓛᓘᓡᓢᒉᓛᓎᓚᓞᓎᓜᓝᒉᓠᓊᓜᒉᓛᓎᓓᓎᓌᓝᓎᓍᒉᓘᓛᒉᓏᓊᓒᓕᓎᓍ"));
+					throw new IMAPProxyException(ResourceStrings.Decode("ᒽᓑᓎᒉᒹᓛᓘᓡᓢᒉᓛᓎᓚᓞᓎᓜᓝᒉᓠᓊᓜᒉᓛᓎᓓᓎᓌᓝᓎᓍᒉᓘᓛᒉᓏᓊᓒᓕᓎᓍ"));
 				}
 			}
 		}
@@ -685,7 +685,7 @@ namespace aspNetMmieInternal
 			foreach (byte value in data)
 			{
 				builder.Append(value);
-				builder.Append(ResourceStrings.ᐁ("ᒉ"));
+				builder.Append(ResourceStrings.Decode("ᒉ"));
 			}
 			Log(builder.ToString());
 		}
