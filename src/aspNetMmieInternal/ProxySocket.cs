@@ -182,7 +182,7 @@ namespace aspNetMmieInternal
 			ConnectIPEndPoint(endPoint);
 		}
 
-		public void Connect2(EndPoint remoteEP)
+		public void Connect(EndPoint remoteEP)
 		{
 			// Reset so a reused socket starts the SOCKS handshake from the first round.
 			negotiationStep = 0;
@@ -232,7 +232,7 @@ namespace aspNetMmieInternal
 
 		public void ConnectIPEndPoint(IPEndPoint remoteEP)
 		{
-			Connect2(remoteEP);
+			Connect(remoteEP);
 		}
 
 		public IAsyncResult BeginConnect(EndPoint remoteEP, AsyncCallback callback, object state)
