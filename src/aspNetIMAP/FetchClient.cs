@@ -173,20 +173,20 @@ namespace aspNetIMAP {
 			}
 			ImapResponse cr = RunFetch(messageNumber.ToString(), o, indexType);
 			// An empty or missing response leaves rtnBin as a zero-length array, never null.
-			if(cr.MessageBytes() != null && cr.MessageBytes().Length > 0) {
+			if(cr.GetRawData() != null && cr.GetRawData().Length > 0) {
 				// Scan only the first line of the response, the untagged FETCH line that carries
 				// the literal size; offset ends on the first byte after its CR, LF or CRLF, where
 				// the returned data begins.
 				int offset = 0;
 				int i;
-				for(i = 0; i < cr.MessageBytes().Length; i++) {
+				for(i = 0; i < cr.GetRawData().Length; i++) {
 					offset = i;
-					byte b = cr.MessageBytes()[i];
+					byte b = cr.GetRawData()[i];
 					if(b == 13 || b == 10) {
 						i ++;
 						// Treat CRLF as one line break so that the data starts after both bytes; a
 						// lone CR or lone LF is stepped over as a single byte.
-						if(i < cr.MessageBytes().Length && b == 13 && cr.MessageBytes()[i] == 10) {
+						if(i < cr.GetRawData().Length && b == 13 && cr.GetRawData()[i] == 10) {
 							i ++;
 						}
 						offset = i;
@@ -195,14 +195,14 @@ namespace aspNetIMAP {
 				}
 
 				// find the length of the data returned
-				int idxOfLastClosingBrace = ImapHelper.FindLineStartOffset(cr.MessageBytes(), 10);
+				int idxOfLastClosingBrace = ImapHelper.FindLineStartOffset(cr.GetRawData(), 10);
 				if(idxOfLastClosingBrace < offset) {
 					idxOfLastClosingBrace = offset;
 				}
 				// The text from this point to the end of the buffer is the trailing line of the
 				// response; its length after stripping is added to the line start to mark where
 				// the data ends.
-				string strLengthOfNextLiteral = System.Text.Encoding.ASCII.GetString(cr.MessageBytes(), idxOfLastClosingBrace, cr.MessageBytes().Length - idxOfLastClosingBrace);
+				string strLengthOfNextLiteral = System.Text.Encoding.ASCII.GetString(cr.GetRawData(), idxOfLastClosingBrace, cr.GetRawData().Length - idxOfLastClosingBrace);
 				strLengthOfNextLiteral = ResponseParser.StripLiteralLength(strLengthOfNextLiteral);
 				int indLength = strLengthOfNextLiteral.Length;
 				int endIndexOfBody = idxOfLastClosingBrace + indLength;
@@ -213,7 +213,7 @@ namespace aspNetIMAP {
 				if(actualBodyLength > 0) {
 					// need to verify that the "actual body length is correct"
 					try {
-						string strInfoBeforeBodyData = System.Text.Encoding.ASCII.GetString(cr.MessageBytes(), 0, offset);
+						string strInfoBeforeBodyData = System.Text.Encoding.ASCII.GetString(cr.GetRawData(), 0, offset);
 						// The number announced before the data is taken as a ceiling only: a
 						// smaller positive value replaces the computed length, so trailing
 						// protocol text is cut off, while a larger or missing one leaves the
@@ -228,7 +228,7 @@ namespace aspNetIMAP {
 					// Reached only when actualBodyLength is positive, so the array is never sized
 					// from a negative number.
 					rtnBin = new byte[(int)(uint)actualBodyLength];
-					System.Buffer.BlockCopy(cr.MessageBytes(), offset, rtnBin, 0, rtnBin.Length);
+					System.Buffer.BlockCopy(cr.GetRawData(), offset, rtnBin, 0, rtnBin.Length);
 				}
 			}
 			return rtnBin;

@@ -1894,7 +1894,7 @@ namespace aspNetIMAP
 			string sTag=ImapHelper.NextRandomDigits();
 			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.Lsub,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(folderName),ImapHelper.QuoteIfNeeded(wildcard)));
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't get the subscribed folders because of server error:");
-			MemoryStream ms = new MemoryStream(r.GetData());
+			MemoryStream ms = new MemoryStream(r.GetRawData());
 			StreamReader sr = new StreamReader(ms);
 			MailFolderCollection folderlistcoll = new MailFolderCollection(this);
 			string currentLine;

@@ -35,16 +35,6 @@ namespace aspNetMmieInternal
 			return data;
 		}
 
-		public byte[] GetData()
-		{
-			return data;
-		}
-
-		public byte[] MessageBytes()
-		{
-			return data;
-		}
-
 		public bool IsUidSearch()
 		{
 			return command != null && command.IsUidSearch();
