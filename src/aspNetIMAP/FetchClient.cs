@@ -49,7 +49,7 @@ namespace aspNetIMAP {
 			// A part without a section id cannot be fetched on its own, so the whole message is
 			// returned in its place; callers get the full message rather than just the attachment.
 			if(attachment.BodySectionId == null || attachment.BodySectionId.Length == 0) {
-				LogStack("Warning! specified attachment's Body Section Id is null or empty.. Cannot download that specific Body Section, trying to download/retrieve the entire message instead..");
+				Log("Warning! specified attachment's Body Section Id is null or empty.. Cannot download that specific Body Section, trying to download/retrieve the entire message instead..");
 				msg = Message(messageNumber, indexType, markAsRead);
 			} else {
 				msg = BodySectionPart(messageNumber, attachment.BodySectionId, indexType, markAsRead);
@@ -72,7 +72,7 @@ namespace aspNetIMAP {
 			}
 			MimeMessage msg = null;
 			if(attachment.BodySectionId == null || attachment.BodySectionId.Length == 0) {
-				LogStack("Warning! specified attachment's Body Section Id is null or empty.. Cannot download that specific Body Section, trying to download/retrieve the entire message instead..");
+				Log("Warning! specified attachment's Body Section Id is null or empty.. Cannot download that specific Body Section, trying to download/retrieve the entire message instead..");
 				msg = Message(messageNumber, indexType, markAsRead);
 			} else {
 				msg = BodySectionPart(messageNumber, attachment.BodySectionId, indexType, markAsRead);
@@ -132,8 +132,7 @@ namespace aspNetIMAP {
 		}
 		public BodyStructure[] BodyStructures(string messageSet, IndexType indexType) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
-			string o = IMAP4FetchItem.BodyStructure;
-			ImapResponse cr = RunFetch(messageSet, o, indexType);
+			ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.BodyStructure, indexType);
 			BodyStructure[] bodyStructures = ImapHelper.ParseBodyStructures(cr.ToString());
 			return bodyStructures;
 		}
@@ -167,11 +166,11 @@ namespace aspNetIMAP {
 			byte[] rtnBin = new byte[0];
 			// The peek form fetches the section without setting the \Seen flag; only markAsRead
 			// switches to the form that marks the message as read.
-			string o = string.Format(IMAP4FetchItem.BodySectionPeek, section);
+			string fetchItem = string.Format(IMAP4FetchItem.BodySectionPeek, section);
 			if(markAsRead) {
-				o = string.Format(IMAP4FetchItem.BodySection, section);
+				fetchItem = string.Format(IMAP4FetchItem.BodySection, section);
 			}
-			ImapResponse cr = RunFetch(messageNumber.ToString(), o, indexType);
+			ImapResponse cr = RunFetch(messageNumber.ToString(), fetchItem, indexType);
 			// An empty or missing response leaves rtnBin as a zero-length array, never null.
 			if(cr.GetRawData() != null && cr.GetRawData().Length > 0) {
 				// Scan only the first line of the response, the untagged FETCH line that carries
@@ -223,11 +222,11 @@ namespace aspNetIMAP {
 							actualBodyLength = possibleLength;
 						}
 					} catch(Exception ex) {
-						LogStack(ex.ToString());
+						Log(ex.ToString());
 					}
 					// Reached only when actualBodyLength is positive, so the array is never sized
 					// from a negative number.
-					rtnBin = new byte[(int)(uint)actualBodyLength];
+					rtnBin = new byte[actualBodyLength];
 					System.Buffer.BlockCopy(cr.GetRawData(), offset, rtnBin, 0, rtnBin.Length);
 				}
 			}
@@ -241,11 +240,11 @@ namespace aspNetIMAP {
 			// Trim never returns null here, so this always logs; the body check below is likewise
 			// always true because BodySection returns String.Empty rather than null.
 			if(sHeaders != null) {
-				LogStack(String.Format("Read {0} header chars on message {1}, section {2}", sHeaders.Length, messageNumber, section));
+				Log(String.Format("Read {0} header chars on message {1}, section {2}", sHeaders.Length, messageNumber, section));
 			}
 			string sBody = BodySection(messageNumber, section, indexType, markAsRead);
 			if(sBody != null) {
-				LogStack(String.Format("Read {0} body chars on message {1}, section {2}", sBody.Length, messageNumber, section));
+				Log(String.Format("Read {0} body chars on message {1}, section {2}", sBody.Length, messageNumber, section));
 			}
 			// CRLF CRLF is the header/body separator, so it must come between the trimmed headers
 			// and the body or the body would be read as more headers.
@@ -277,11 +276,11 @@ namespace aspNetIMAP {
 			} else {
 				section = section.Trim();
 			}
-			string o = string.Format(IMAP4FetchItem.BodySectionPeek, section);
+			string fetchItem = string.Format(IMAP4FetchItem.BodySectionPeek, section);
 			if(markAsRead) {
-				o = string.Format(IMAP4FetchItem.BodySection, section);
+				fetchItem = string.Format(IMAP4FetchItem.BodySection, section);
 			}
-			ImapResponse cr = RunFetch(messageSet, o, indexType);
+			ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
 			string[] replies = ImapHelper.GetTokens(cr, GetContextIMAP4Client());
 			return replies;
 		}
@@ -308,11 +307,11 @@ namespace aspNetIMAP {
 			}
 			// The section, start offset and byte count fill the three slots of the partial fetch
 			// item in that order.
-			string o = string.Format(IMAP4FetchItem.BodySectionPartialPeek, new object[]{ section, startIndex, length});
+			string fetchItem = string.Format(IMAP4FetchItem.BodySectionPartialPeek, new object[]{ section, startIndex, length});
 			if(markAsRead) {
-				o = string.Format(IMAP4FetchItem.BodySectionPartial, new object[]{ section, startIndex, length});
+				fetchItem = string.Format(IMAP4FetchItem.BodySectionPartial, new object[]{ section, startIndex, length});
 			}
-			ImapResponse cr = RunFetch(messageSet, o, indexType);
+			ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
 			string[] replies = ImapHelper.GetQuotedTokens(cr, GetContextIMAP4Client());
 			return replies;
 		}
@@ -322,9 +321,9 @@ namespace aspNetIMAP {
 		}
 		public Envelope Envelope(int messageNumber, IndexType indexType) {
 			ImapHelper.ValidatePositive(messageNumber);
-			Envelope[] flags = Envelope(messageNumber.ToString(), indexType);
-			if(flags.Length > 0) {
-				return flags[0];
+			Envelope[] envelopes = Envelope(messageNumber.ToString(), indexType);
+			if(envelopes.Length > 0) {
+				return envelopes[0];
 			}
 			return null;
 		}
@@ -397,11 +396,10 @@ namespace aspNetIMAP {
 			// the RFC822.HEADER item, which has no separate peek here, so markAsRead is ignored on
 			// that path.
 			if(UsingPeekCapableProtocol()) {
-				LogStack("Server Supports Peek Protocol (IMAP4 rev1)..");
+				Log("Server Supports Peek Protocol (IMAP4 rev1)..");
 				replies = BodySections(messageSet, BodySectionHeader, indexType, markAsRead);
 			} else {
-				string o = IMAP4FetchItem.Rfc822Header;
-				ImapResponse cr = RunFetch(messageSet, o, indexType);
+				ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.Rfc822Header, indexType);
 				replies = ImapHelper.GetPreservedTokens(cr, GetContextIMAP4Client());
 			}
 			return replies;
@@ -435,26 +433,26 @@ namespace aspNetIMAP {
 								}
 							}
 						} catch(Exception ex) {
-							LogStack("An error occurred while trying to parse 'From' header... Error: " + ex.Message);
+							Log("An error occurred while trying to parse 'From' header... Error: " + ex.Message);
 						}
 						try {
 							if(miMessage.To != null) {
 								dataRow["To"] = miMessage.To.ToString();
 							}
 						} catch(Exception ex) {
-							LogStack("An error occurred while trying to parse 'To' header... Error: " + ex.Message);
+							Log("An error occurred while trying to parse 'To' header... Error: " + ex.Message);
 						}
 						try {
 							if(miMessage.CC != null) {
 								dataRow["CC"] = miMessage.CC.ToString();
 							}
 						} catch(Exception ex) {
-							LogStack("An error occurred while trying to parse 'CC' header... Error: " + ex.Message);
+							Log("An error occurred while trying to parse 'CC' header... Error: " + ex.Message);
 						}
 						try {
 							dataRow["Subject"] = Header.EmptyHeader(miMessage.Subject).Value;
 						} catch(Exception ex) {
-							LogStack("An error occurred while trying to parse 'Subject' header... Error: " + ex.Message);
+							Log("An error occurred while trying to parse 'Subject' header... Error: " + ex.Message);
 						}
 						// When the date cannot be converted the raw header value is stored
 						// instead, so LongDate may hold either form.
@@ -475,7 +473,7 @@ namespace aspNetIMAP {
 						try {
 							dataRow["ContentType"] = Header.EmptyHeader(miMessage.ContentType).Value;
 						} catch(Exception ex) {
-							LogStack("An error occurred while trying to parse 'ContentType' header... Error: " + ex.Message);
+							Log("An error occurred while trying to parse 'ContentType' header... Error: " + ex.Message);
 						}
 						// The block list checker is shared by the folder's client and reloaded for
 						// each message, so its result must be read straight after LoadText.
@@ -487,7 +485,7 @@ namespace aspNetIMAP {
 						}
 						dataTable.Rows.Add(dataRow);
 					} catch(Exception ex) {
-						LogStack("An error occurred while creating 'HeaderTable'... Error: " + ex.Message);
+						Log("An error occurred while creating 'HeaderTable'... Error: " + ex.Message);
 					}
 				}
 			} catch {
@@ -560,30 +558,30 @@ namespace aspNetIMAP {
 			if(UsingPeekCapableProtocol()) {
 				// On IMAP4rev1 this builds HEADER, HEADER.FIELDS (list) or HEADER.FIELDS.NOT
 				// (list); with no filter the full header section is fetched.
-				string o = BodySectionHeader;
+				string section = BodySectionHeader;
 				if(filterHeadersBy != null && filterHeadersBy.Trim().Length > 0) {
 					if(reverseFilters) {
-						o += ".FIELDS.NOT ";
+						section += ".FIELDS.NOT ";
 					} else {
-						o += ".FIELDS ";
+						section += ".FIELDS ";
 					}
-					o += "(" + filterHeadersBy.Trim() + ")";
+					section += "(" + filterHeadersBy.Trim() + ")";
 				}
-				replies = BodySections(messageSet, o, indexType, markAsRead);
+				replies = BodySections(messageSet, section, indexType, markAsRead);
 			} else {
-				string o = IMAP4FetchItem.Rfc822Header;
+				string fetchItem = IMAP4FetchItem.Rfc822Header;
 				if(!markAsRead) {
-					o = IMAP4FetchItem.Rfc822HeaderPeek;
+					fetchItem = IMAP4FetchItem.Rfc822HeaderPeek;
 				}
 				// we have support for filtering the results.. see if the client is using this functionality.
 				if(filterHeadersBy != null && filterHeadersBy.Trim().Length > 0) {
-					o += ".FIELDS";
+					fetchItem += ".FIELDS";
 					if(reverseFilters) {
-						o += ".NOT";
+						fetchItem += ".NOT";
 					}
-					o += " (" + filterHeadersBy.Trim() + ")";
+					fetchItem += " (" + filterHeadersBy.Trim() + ")";
 				}
-				ImapResponse cr = RunFetch(messageSet, o, indexType);
+				ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
 				replies = ImapHelper.GetPreservedTokens(cr, GetContextIMAP4Client());
 			}
 			return replies;
@@ -839,7 +837,7 @@ namespace aspNetIMAP {
 									}
 								}
 							} catch(Exception ex) {
-								LogStack("An error occurred while trying to set 'RawHeaders' and/or 'RawMessageBody' DataColumn value... Error: " + ex.Message);
+								Log("An error occurred while trying to set 'RawHeaders' and/or 'RawMessageBody' DataColumn value... Error: " + ex.Message);
 							}
 							// Parsing errors for one message are logged and the row is still
 							// added, so the table keeps one row per fetched message.
@@ -859,26 +857,26 @@ namespace aspNetIMAP {
 										}
 									}
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'From' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'From' header of type MimeMessage... Error: " + ex.Message);
 								}
 								try {
 									if(mm.To != null) {
 										dr["To"] = mm.To.ToString();
 									}
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'To' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'To' header of type MimeMessage... Error: " + ex.Message);
 								}
 								try {
 									if(mm.CC != null) {
 										dr["CC"] = mm.CC.ToString();
 									}
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'CC' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'CC' header of type MimeMessage... Error: " + ex.Message);
 								}
 								try {
 									dr["Subject"] = Header.EmptyHeader(mm.Subject).Value;
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'Subject' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'Subject' header of type MimeMessage... Error: " + ex.Message);
 								}
 								try {
 									dr["LongDate"] = Utility.FromEmailDate(mm.Date);
@@ -897,12 +895,12 @@ namespace aspNetIMAP {
 								try {
 									dr["ContentType"] = Header.EmptyHeader(mm.ContentType).Value;
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'ContentType' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'ContentType' header of type MimeMessage... Error: " + ex.Message);
 								}
 								try {
 									dr["MainBody"] = mm.MainBody;
 								} catch(Exception ex) {
-									LogStack("An error occurred while trying to parse 'MainBody' header of type MimeMessage... Error: " + ex.Message);
+									Log("An error occurred while trying to parse 'MainBody' header of type MimeMessage... Error: " + ex.Message);
 								}
 								if(checkForSpam) {
 									// Check for Spam..
@@ -911,10 +909,10 @@ namespace aspNetIMAP {
 									dr["BlackListed"] = blackListed;
 								}
 							} catch(Exception ex) {
-								LogStack("An error occurred while trying to parse headers for message... Error: " + ex.Message);
+								Log("An error occurred while trying to parse headers for message... Error: " + ex.Message);
 							}
 						} catch(Exception ex) {
-							LogStack("An error occurred while cycling message responses from the server "+ messageSet + "... Error: " + ex.Message);
+							Log("An error occurred while cycling message responses from the server "+ messageSet + "... Error: " + ex.Message);
 							// Only a failure outside the field blocks can rethrow here; field
 							// errors are always swallowed.
 							if(throwException) throw;
@@ -923,7 +921,7 @@ namespace aspNetIMAP {
 					}
 				}
 			} catch(Exception ex) {
-				LogStack("An error occurred while trying to create a message table for messageSet "+ messageSet + "... Error: " + ex.Message);
+				Log("An error occurred while trying to create a message table for messageSet "+ messageSet + "... Error: " + ex.Message);
 				if(throwException) throw;
 			}
 			if(includeFlags) {
@@ -1025,7 +1023,7 @@ namespace aspNetIMAP {
 						}
 					}
 				} catch(Exception) {
-					this.LogStack("Error occurred while trying to get the flags for the MimeEnvelopes.");
+					this.Log("Error occurred while trying to get the flags for the MimeEnvelopes.");
 				}
 				// internaldate
 				try {
@@ -1036,7 +1034,7 @@ namespace aspNetIMAP {
 						}
 					}
 				} catch(Exception ex) {
-					this.LogStack("Error occurred while trying to get the 'Internaldate' result of the FETCH IMAP4 Command for the MimeEnvelopes."
+					this.Log("Error occurred while trying to get the 'Internaldate' result of the FETCH IMAP4 Command for the MimeEnvelopes."
 						+ "  Exception Message: " + ex.ToString() + "  Continuing to Populate the MimeEnvelopes now..");
 				}
 				// size
@@ -1048,13 +1046,13 @@ namespace aspNetIMAP {
 						}
 					}
 				} catch(Exception) {
-					this.LogStack("Error occurred while trying to get the sizes for the MimeEnvelopes.");
+					this.Log("Error occurred while trying to get the sizes for the MimeEnvelopes.");
 				}
 				BodyStructure[] bodyStructures = BodyStructures(messageSet, indexType);
 				if(bodyStructures != null && mimeEnvelopes != null) {
 					// The two counts are logged in swapped order relative to the message text.
 					if(mimeEnvelopes.Length != bodyStructures.Length) {
-						this.LogStack(string.Format("Error occurred while trying to set the BodyStrutures for the MimeEnvelopes." 
+						this.Log(string.Format("Error occurred while trying to set the BodyStrutures for the MimeEnvelopes." 
 							+ "  Length of MimeEnvelopes array = {0}; Length of BodyStructures array = {1}", bodyStructures.Length, mimeEnvelopes.Length));
 					} else {
 						for(int i = 0; i < mimeEnvelopes.Length; i ++) {
@@ -1118,18 +1116,18 @@ namespace aspNetIMAP {
 		}
 		public string[] Text(string messageSet, IndexType indexType, bool markAsRead) {
 			string[] replies = new string[0];
-			string o = string.Empty;
+			string fetchItem = string.Empty;
 			// IMAP4rev1 servers get BODY[TEXT]; older ones get RFC822.TEXT, choosing the peek form
 			// when markAsRead is false.
 			if(UsingPeekCapableProtocol()) {
 				replies = BodySections(messageSet, BodySectionText, indexType, markAsRead);
 			} else {
 				if(markAsRead) {
-					o = IMAP4FetchItem.Rfc822Text;
+					fetchItem = IMAP4FetchItem.Rfc822Text;
 				} else {
-					o = IMAP4FetchItem.Rfc822TextPeek;
+					fetchItem = IMAP4FetchItem.Rfc822TextPeek;
 				}
-				ImapResponse cr = RunFetch(messageSet, o, indexType);
+				ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
 				replies = ImapHelper.GetSimpleTokens(cr, GetContextIMAP4Client());
 			}
 			return replies;
@@ -1269,7 +1267,7 @@ namespace aspNetIMAP {
 		/// <summary>
 		/// Writes a message to the IMAP4 logger, if one is set.
 		/// </summary>
-		private void LogStack(string message) {
+		private void Log(string message) {
 			// Logging is skipped when no logger is set, but a missing folder or client still
 			// throws here.
 			if(fc.IMAP4.Logger != null) {
