@@ -66,7 +66,6 @@ namespace aspNetIMAP
 				// Only the first byte of the first chunk is tested, so a reply that starts with
 				// the plus byte is accepted without looking for the tag.
 				if(buffer[0]==ProtocolConstants.PlusByte){found=true;}
-				int _tlength;
 				do
 				{
 					bufferStore.AddSegment(new ByteSegment(buffer,lread));
@@ -130,9 +129,8 @@ namespace aspNetIMAP
 					}
 					// Apart from the break paths above, the loop ends only when a read returns
 					// zero bytes.
-					_tlength = mSocket.Receive(buffer,buffer.Length, SocketFlags.None);
-					lread=_tlength;
-				}while(_tlength>0);
+					lread=mSocket.Receive(buffer,buffer.Length, SocketFlags.None);
+				}while(lread>0);
 			}
 			catch(Exception er)
 			{
@@ -288,7 +286,6 @@ namespace aspNetIMAP
 			try
 			{
 				read=mSocket.Receive(buffer,buffer.Length,SocketFlags.None);
-				int received;
 				do
 				{
 					string text=m_RequestEncoding.GetString(buffer,0,read);
@@ -302,9 +299,8 @@ namespace aspNetIMAP
 					{
 						break;
 					}
-					received=mSocket.Receive(buffer,buffer.Length,SocketFlags.None);
-					read=received;
-				}while(received>0);
+					read=mSocket.Receive(buffer,buffer.Length,SocketFlags.None);
+				}while(read>0);
 			}
 			catch(Exception er)
 			{
@@ -1151,7 +1147,7 @@ namespace aspNetIMAP
 				throw new ArgumentNullException("folderName","Empty values are not allowed for the folderName parameter in the MailFolderCreate method.");
 			// The unencoded name is kept because Subscribe and OpenFolder encode it themselves
 			// when encodeFolderName is true. Passing them the encoded name would encode it twice.
-			string _oldPath=folderName;
+			string unencodedName=folderName;
 			if(encodeFolderName)
 			{
 				folderName=ImapHelper.EncodeMailboxName(folderName,m_FolderNameEncoding);
@@ -1160,14 +1156,14 @@ namespace aspNetIMAP
 
 			if(subscribe)
 			{
-				this.Subscribe(_oldPath,encodeFolderName);
+				this.Subscribe(unencodedName,encodeFolderName);
 			}
 			if(!selectFolder)
 			{
 				// Null is returned when the folder is not selected.
 				return null;
 			}
-			return this.OpenFolder(_oldPath,false,encodeFolderName);
+			return this.OpenFolder(unencodedName,false,encodeFolderName);
 		}
 
 		/// <summary>
@@ -1286,7 +1282,7 @@ namespace aspNetIMAP
 				throw new IMAPProtocolException(string.Format(ProtocolConstants.ErrorMessageFormat,"An error occurred while trying to determine server folder delimiter character. This parameter is crucial for HTTPIMAP to work. Please make sure your IMAP server is configured correctly",r.ToString()));
 			}
 			string response=r.ToString();
-			string seperator=string.Empty;
+			string separator=string.Empty;
 			int begin=-1;
 			int end=-1;
 			int subend=-1;
@@ -1307,17 +1303,17 @@ namespace aspNetIMAP
 							// raises the exception below.
 							if(length>0)
 							{
-								seperator=response.Substring(begin+1,length);
+								separator=response.Substring(begin+1,length);
 							}
 						}
 					}
 				}
 			}
-			if(seperator.Length==0)
+			if(separator.Length==0)
 			{
 				throw new IMAPException("aspNetIMAP could not determine the character the IMAP server uses to seperate different mail folders. This character is crucial for aspNetIMAP to operate. Please make sure that your IMAP server is configured correctly and lists mail folders properly. If your IMAP server lists nested folders using a dot(.) character, please update your IMAP server software configuration to use the standard seperator '/' instead of any illegal characters.");
 			}
-			return seperator;
+			return separator;
 		}
 
 		public bool FolderExists(string path)
@@ -1368,8 +1364,8 @@ namespace aspNetIMAP
 			if(wildcard==null)
 				wildcard=ProtocolConstants.ListWildcard;
 			string sTag=ImapHelper.NextRandomDigits();
-			string _folderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
-			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(_folderName),ImapHelper.QuoteIfNeeded(wildcard)));
+			string encodedFolderName=ImapHelper.EncodeMailboxName(folderName,this.m_FolderNameEncoding);
+			ImapResponse r = this.SendCommand(sTag,new Command((int)CommandCode.List,MessageSetSelector.Empty(),sTag,ImapHelper.QuoteIfNeeded(encodedFolderName),ImapHelper.QuoteIfNeeded(wildcard)));
 			// The response text is read before the status check so the exception can include it.
 			string response=r.ToString();
 			if(ImapHelper.HasFinalStatus(sTag,r))
@@ -1385,8 +1381,7 @@ namespace aspNetIMAP
 		public Quota GetQuota()
 		{
 			string sTag=ImapHelper.NextRandomDigits();
-			string unformattedResult = sTag;
-			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)CommandCode.GetQuota,MessageSetSelector.Empty(),sTag));
+			ImapResponse r=this.SendCommand(sTag,new Command((int)CommandCode.GetQuota,MessageSetSelector.Empty(),sTag));
 			Quota q = new Quota();
 			// Server errors and parse errors both give a default Quota, so failure cannot be told
 			// apart from an empty quota. Connection errors from SendCommand still propagate.
@@ -1428,8 +1423,7 @@ namespace aspNetIMAP
 				}
 			}
 			string sTag=ImapHelper.NextRandomDigits();
-			string unformattedResult = sTag;
-			ImapResponse r=this.SendCommand(unformattedResult,new Command((int)CommandCode.GetQuotaRoot,MessageSetSelector.Empty(),sTag,mailFolder));
+			ImapResponse r=this.SendCommand(sTag,new Command((int)CommandCode.GetQuotaRoot,MessageSetSelector.Empty(),sTag,mailFolder));
 			try
 			{
 				ImapHelper.ThrowOnContinuation(sTag,r,"Couldn't determine the quotaroot because of server error:");
@@ -1486,66 +1480,66 @@ namespace aspNetIMAP
 				string KEY_USEIMAP4REV1=string.Format(prefix,"useimap4rev1");
 				foreach(string setting in System.Configuration.ConfigurationSettings.AppSettings.AllKeys)
 				{
-					string _k=setting.ToLower().Trim();
+					string key=setting.ToLower().Trim();
 					string val=System.Configuration.ConfigurationSettings.AppSettings[setting]; 
-					if(_k==KEY_AUTHENTICATIONTYPE)
+					if(key==KEY_AUTHENTICATIONTYPE)
 					{
 						// A malformed value throws from Parse and stops loading. Keys already
 						// processed stay applied.
 						this.AuthenticationType=(AuthenticationType)Enum.Parse(typeof(AuthenticationType),val,true);
 					}	
-					else if(_k==KEY_LOGENABLED)
+					else if(key==KEY_LOGENABLED)
 					{
 						// The logger is created on demand because the Logger property accepts
 						// null.
 						if(mLogger==null){mLogger=new IMAPLog();}
 						mLogger.Enabled=bool.Parse(val);
 					}
-					else if(_k==KEY_LOGINMEMORY)
+					else if(key==KEY_LOGINMEMORY)
 					{
 						if(mLogger==null){mLogger=new IMAPLog();}
 						mLogger.InMemory=bool.Parse(val);
 					}
-					else if(_k==KEY_LOGOVERWRITE)
+					else if(key==KEY_LOGOVERWRITE)
 					{
 						if(mLogger==null){mLogger=new IMAPLog();}
 						mLogger.Overwrite=bool.Parse(val);
 					}
-					else if(_k==KEY_LOGPATHTOLOGFILE)
+					else if(key==KEY_LOGPATHTOLOGFILE)
 					{
 						if(mLogger==null){mLogger=new IMAPLog();}
 						mLogger.Path=val;
 					}
-					else if(_k==KEY_PASSWORD)
+					else if(key==KEY_PASSWORD)
 					{
 						this.Password=val;
 					}
-					else if(_k==KEY_PORT)
+					else if(key==KEY_PORT)
 					{
 						this.Port=int.Parse(val);
 					}
-					else if(_k==KEY_SERVER)
+					else if(key==KEY_SERVER)
 					{
 						this.Server=val;
 					}
-					else if(_k==KEY_SOCKETBUFFERSIZE)
+					else if(key==KEY_SOCKETBUFFERSIZE)
 					{
 						this.SocketBufferSize=int.Parse(val);
 					}
-					else if(_k==KEY_TIMEOUT)
+					else if(key==KEY_TIMEOUT)
 					{
 						this.TimeOut=int.Parse(val);
 					}
-					else if(_k==KEY_USERNAME)
+					else if(key==KEY_USERNAME)
 					{
 						this.Username=val;
 					}
-					else if(_k==KEY_LOGTODEBUGTRACE)
+					else if(key==KEY_LOGTODEBUGTRACE)
 					{
 						if(mLogger==null){mLogger=new IMAPLog();}
 						mLogger.SendToASPNETTrace=bool.Parse(val);
 					}
-					else if(_k==KEY_USEIMAP4REV1)
+					else if(key==KEY_USEIMAP4REV1)
 					{
 						this.mIMAP4rev1=bool.Parse(val);
 					}
@@ -1689,15 +1683,15 @@ namespace aspNetIMAP
 					sendcmd=new Command((int)CommandCode.CUSTOM);
 					// Credentials are sent as base64 of their ResponseEncoding bytes, so "ab"
 					// becomes "YWI=".
-					string _u=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(username));
-					sendcmd.SetArgument(_u);
-					sendcmd.SetRequestText(_u+ProtocolConstants.LineEnd);
-					sendcmd.SetLogText(sendcmd.GetLogText().Replace(_u,"**********"));
+					string credential=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(username));
+					sendcmd.SetArgument(credential);
+					sendcmd.SetRequestText(credential+ProtocolConstants.LineEnd);
+					sendcmd.SetLogText(sendcmd.GetLogText().Replace(credential,"**********"));
 					r=SendCommand(sTag,sendcmd);
-					_u=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(password));
-					sendcmd.SetArgument(_u);
-					sendcmd.SetLogText(sendcmd.GetLogText().Replace(_u,"**********"));
-					sendcmd.SetRequestText(_u+ProtocolConstants.LineEnd);
+					credential=Convert.ToBase64String(this.m_ResponseEncoding.GetBytes(password));
+					sendcmd.SetArgument(credential);
+					sendcmd.SetLogText(sendcmd.GetLogText().Replace(credential,"**********"));
+					sendcmd.SetRequestText(credential+ProtocolConstants.LineEnd);
 					
 					// Only the reply after the password decides success. The reply to the username
 					// step is not inspected.
@@ -1842,7 +1836,6 @@ namespace aspNetIMAP
 			// and read-only state such as IsConnected are left out.
 			XmlSerializer xmls = new XmlSerializer(typeof(IMAP4));
 			xmls.Serialize(stream,this);
-			xmls=null;
 		}
 
 		/// <summary>
@@ -1896,18 +1889,18 @@ namespace aspNetIMAP
 			ImapHelper.ThrowOnCompletion(sTag,r,"Couldn't get the subscribed folders because of server error:");
 			MemoryStream ms = new MemoryStream(r.GetRawData());
 			StreamReader sr = new StreamReader(ms);
-			MailFolderCollection folderlistcoll = new MailFolderCollection(this);
+			MailFolderCollection folders = new MailFolderCollection(this);
 			string currentLine;
 			while((currentLine=sr.ReadLine())!=null)
 			{
 				if(currentLine.ToLower().StartsWith(ProtocolConstants.LsubPrefix))
 				{
-					MailFolder e = MailFolder.ParseListResponse(currentLine,this.m_FolderNameEncoding);
-					e.IMAP4=this;
-					folderlistcoll.Add(e);
+					MailFolder folder = MailFolder.ParseListResponse(currentLine,this.m_FolderNameEncoding);
+					folder.IMAP4=this;
+					folders.Add(folder);
 				}
 			}
-			return folderlistcoll;
+			return folders;
 		}
 
 		public  bool Unsubscribe(string folderName)
@@ -1957,7 +1950,6 @@ namespace aspNetIMAP
 			// apply before properties are set. The result is never connected.
 			XmlSerializer xmls=new XmlSerializer(typeof(IMAP4));
 			IMAP4 x=(IMAP4)(xmls.Deserialize(stream));
-			xmls=null;
 			return x;
 		}
 
