@@ -374,11 +374,11 @@ namespace aspNetIMAP
 		/// <param name="buffer"></param>
 		/// <param name="offset"></param>
 		/// <param name="read"></param>
-		/// <param name="request"></param>
-		private void LogBytes(byte[] buffer,int offset,int read,bool request)
+		/// <param name="timestamp">true to prefix the entry with a timestamp</param>
+		private void LogBytes(byte[] buffer,int offset,int read,bool timestamp)
 		{
 			if(mLogger==null){return;}
-			mLogger.WriteBytes(buffer,offset,read,request);
+			mLogger.WriteBytes(buffer,offset,read,timestamp);
 		}
 		#endregion
 
@@ -389,11 +389,11 @@ namespace aspNetIMAP
 		/// Attempts to write a message to the logger, if any logger exists
 		/// </summary>
 		/// <param name="message">The message to write</param>
-		/// <param name="sent">true if this message is a sent message</param>
-		internal void LogText(string message, bool sent)
+		/// <param name="timestamp">true to prefix the entry with a timestamp</param>
+		internal void LogText(string message, bool timestamp)
 		{
 			if(mLogger==null) return;
-			mLogger.AppendEntry(message, sent);
+			mLogger.AppendEntry(message, timestamp);
 		}
 		#endregion
 

@@ -325,7 +325,7 @@ namespace aspNetIMAP {
 		/// <returns>Message Text</returns>
 		public string ToString(bool reset) {
 			if (this.memoryLog != null) {
-				string sw = this.memoryLog.ToString();
+				string text = this.memoryLog.ToString();
 
 				if (reset) {
 					// The text captured above is returned, and later entries start in a fresh
@@ -333,7 +333,7 @@ namespace aspNetIMAP {
 					this.memoryLog = new StringBuilder();
 				}
 
-				return sw;
+				return text;
 			}
 			// Returned only when in-memory logging was never enabled on this instance.
 			return "{USE ALOGLEVEL=DEBUG IN memory Logging is on}";
@@ -378,7 +378,8 @@ namespace aspNetIMAP {
 		/// <param name="buffer">byte buffer to write</param>
 		/// <param name="offset">byte offset</param>
 		/// <param name="count">number of bytes to write</param>
-		internal void WriteBytes(byte [] buffer, int offset, int count, bool logUsernameAndPassword) {
+		/// <param name="timestamp">prefix with timestamp</param>
+		internal void WriteBytes(byte [] buffer, int offset, int count, bool timestamp) {
 			if (this.enabled == false) {
 				return;
 			}
@@ -392,7 +393,7 @@ namespace aspNetIMAP {
 
 				// An empty or null buffer records a timestamp-only entry and nothing else.
 				if (buffer == null || buffer.Length == 0) {
-					this.AppendEntry(String.Empty, logUsernameAndPassword);
+					this.AppendEntry(String.Empty, timestamp);
 					return;
 				}
 				
@@ -409,7 +410,7 @@ namespace aspNetIMAP {
 
 				// Setting default to UTF8 for logging...
 				string response = GetEncoding(this.encoding).GetString(buffer, offset, count);
-				this.WriteEntry(response, logUsernameAndPassword, false);
+				this.WriteEntry(response, timestamp, false);
 			}
 		}
 
@@ -417,18 +418,18 @@ namespace aspNetIMAP {
 		/// Write the text to the log
 		/// </summary>
 		/// <param name="text">Text to write</param>
-		/// <param name="mask">Prefix with timestamp</param>
-		internal void AppendEntry(string text, bool mask) {
-			this.WriteEntry(text, mask, true);
+		/// <param name="timestamp">Prefix with timestamp</param>
+		internal void AppendEntry(string text, bool timestamp) {
+			this.WriteEntry(text, timestamp, true);
 		}
 
 		/// <summary>
 		/// Write text to the log internally
 		/// </summary>
 		/// <param name="text">text to write</param>
-		/// <param name="mask">prefix with timestamp</param>
+		/// <param name="timestamp">prefix with timestamp</param>
 		/// <param name="writeToFile">write to the log file</param>
-		internal void WriteEntry(string text, bool mask, bool writeToFile) {
+		internal void WriteEntry(string text, bool timestamp, bool writeToFile) {
 			if (this.enabled == false) {
 				return;
 			}
@@ -442,7 +443,7 @@ namespace aspNetIMAP {
 
 				string start = String.Empty;
 
-				if (mask) {
+				if (timestamp) {
 					DateTime now = DateTime.Now;
 					start = "{" + now.ToString("O", DateTimeFormatInfo.InvariantInfo) + "." + now.Millisecond.ToString("000") + "}";
 				}
