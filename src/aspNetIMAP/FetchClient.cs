@@ -312,7 +312,7 @@ namespace aspNetIMAP {
 				fetchItem = string.Format(IMAP4FetchItem.BodySectionPartial, new object[]{ section, startIndex, length});
 			}
 			ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
-			string[] replies = ImapHelper.GetQuotedTokens(cr, GetContextIMAP4Client());
+			string[] replies = ImapHelper.GetTokensWithCrLf(cr, GetContextIMAP4Client());
 			return replies;
 		}
 		public Envelope Envelope(int messageNumber) {
@@ -400,7 +400,7 @@ namespace aspNetIMAP {
 				replies = BodySections(messageSet, BodySectionHeader, indexType, markAsRead);
 			} else {
 				ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.Rfc822Header, indexType);
-				replies = ImapHelper.GetPreservedTokens(cr, GetContextIMAP4Client());
+				replies = ImapHelper.GetTokensWithCrLf(cr, GetContextIMAP4Client());
 			}
 			return replies;
 		}
@@ -582,7 +582,7 @@ namespace aspNetIMAP {
 					fetchItem += " (" + filterHeadersBy.Trim() + ")";
 				}
 				ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
-				replies = ImapHelper.GetPreservedTokens(cr, GetContextIMAP4Client());
+				replies = ImapHelper.GetTokensWithCrLf(cr, GetContextIMAP4Client());
 			}
 			return replies;
 		}
@@ -781,7 +781,7 @@ namespace aspNetIMAP {
 			// This overload sends a plain RFC822 fetch, which marks messages as read on the
 			// server; the overload with markAsRead uses the section fetch instead.
 			ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.RFC822, indexType);
-			return ImapHelper.GetUnquotedTokens(cr, GetContextIMAP4Client());
+			return ImapHelper.GetTokens(cr, GetContextIMAP4Client());
 		}
 		public string[] MessagesAsText(string messageSet, IndexType indexType, bool markAsRead) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
@@ -1128,7 +1128,7 @@ namespace aspNetIMAP {
 					fetchItem = IMAP4FetchItem.Rfc822TextPeek;
 				}
 				ImapResponse cr = RunFetch(messageSet, fetchItem, indexType);
-				replies = ImapHelper.GetSimpleTokens(cr, GetContextIMAP4Client());
+				replies = ImapHelper.GetTokens(cr, GetContextIMAP4Client());
 			}
 			return replies;
 		}

@@ -560,20 +560,11 @@ namespace aspNetMmieInternal {
             return ParseTokens(p_data, p_mailbox, false);
         }
 
-        public static string[] GetQuotedTokens(ImapResponse p_data, IMAP4 p_mailbox) {
+        /// <summary>
+        /// As GetTokens, with the line ends in each item's data made CR LF.
+        /// </summary>
+        public static string[] GetTokensWithCrLf(ImapResponse p_data, IMAP4 p_mailbox) {
             return ParseTokens(p_data, p_mailbox, true);
-        }
-
-        public static string[] GetPreservedTokens(ImapResponse p_data, IMAP4 p_mailbox) {
-            return ParseTokens(p_data, p_mailbox, true);
-        }
-
-        public static string[] GetUnquotedTokens(ImapResponse p_data, IMAP4 p_mailbox) {
-            return ParseTokens(p_data, p_mailbox, false);
-        }
-
-        public static string[] GetSimpleTokens(ImapResponse p_data, IMAP4 p_mailbox) {
-            return ParseTokens(p_data, p_mailbox, false);
         }
 
         /// <summary>
@@ -839,7 +830,7 @@ namespace aspNetMmieInternal {
                             // If the whole string will not decode, it is decoded four characters
                             // at a time and blocks that fail are skipped. Note that Substring
                             // throws when the length is not a multiple of 4.
-                            raw = UnicodeDecode(result);
+                            raw = DecodeBase64Blocks(result);
                         }
                         string decoded = p_encoding.GetString(raw);
                         // A default char array holds one '\0', so only leading NUL characters are
@@ -857,7 +848,7 @@ namespace aspNetMmieInternal {
             return decodeText;
         }
 
-        private static byte[] UnicodeDecode(string p_utf) {
+        private static byte[] DecodeBase64Blocks(string p_utf) {
             MemoryStream ms = new MemoryStream();
             for (int i = 0; i < p_utf.Length; i+=4) {
                 string tmp = p_utf.Substring(i, 4);
