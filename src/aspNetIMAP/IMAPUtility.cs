@@ -100,18 +100,18 @@ namespace aspNetIMAP
 		/// the unshifted time.
 		/// </summary>
 		public static DateTime FromRFC822Date(string emailDate) {
-			int positionOfFirstSpace = emailDate.LastIndexOf(" ");
+			int positionOfLastSpace = emailDate.LastIndexOf(" ");
 
 			DateTime returnDateTime;
-			if (positionOfFirstSpace > 0) {
+			if (positionOfLastSpace > 0) {
 				DateTime gmtRelativeTime = DateTime.MinValue;
-				string rawDateTime = emailDate.Substring(0, positionOfFirstSpace);
+				string rawDateTime = emailDate.Substring(0, positionOfLastSpace);
 				try {
 					returnDateTime = DateTime.Parse(rawDateTime);
 				}
 				catch {
 					try {
-						gmtRelativeTime = RemoveNonGMTOffset(emailDate);
+						gmtRelativeTime = ParseDateParts(emailDate);
 					}
 					catch {
 						//pass for now. The error will be handeled later.
@@ -126,7 +126,7 @@ namespace aspNetIMAP
 				gmtRelativeTime = returnDateTime;
 				if (returnDateTime != DateTime.MinValue) {
 					try {
-						string offsetTimeZone = emailDate.Substring(positionOfFirstSpace).Trim();
+						string offsetTimeZone = emailDate.Substring(positionOfLastSpace).Trim();
 						returnDateTime = RemoveNonGMTOffset(offsetTimeZone, returnDateTime);
 					}
 					catch {
@@ -229,7 +229,7 @@ namespace aspNetIMAP
 		/// "Tue, 1 Jul 2003 10:52:37 +0200" this gives 2003-07-1 10:52:37, and the zone token is
 		/// ignored.
 		/// </summary>
-		private static System.DateTime RemoveNonGMTOffset(string emailDate) {
+		private static System.DateTime ParseDateParts(string emailDate) {
 			string[] dateParts = Regex.Split(emailDate, @"\s+");
 			
 			string time  = string.Empty;
