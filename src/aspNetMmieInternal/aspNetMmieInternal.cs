@@ -88,7 +88,7 @@ namespace aspNetMmieInternal
 		{
 			string[] stringBlockArray = ImapHelper.SplitOnPattern(stringBlock);
 
-			ArrayList byteList = new ArrayList();
+			ArrayList tokens = new ArrayList();
 			
 
 			for (int i= 0;i<stringBlockArray.Length;i++) 
@@ -97,11 +97,11 @@ namespace aspNetMmieInternal
 				if (subStringBlock.Length>0) 
 				{
 					subStringBlock = ImapHelper.ExtractBetweenDelimiters(ResourceStrings.Decode("ᑶᑳ"), ResourceStrings.Decode("ᒒ"), subStringBlock);
-					byteList.Add(subStringBlock);
+					tokens.Add(subStringBlock);
 				}
 			}
 
-			return byteList;
+			return tokens;
 		}
 
 		internal static ArrayList SplitByPattern(string stringBlock)
@@ -118,7 +118,7 @@ namespace aspNetMmieInternal
 
 			string[] stringBlockArray = SplitRegex.Split(stringBlock);
 
-			ArrayList byteList = new ArrayList();
+			ArrayList lines = new ArrayList();
 			
 
 			for (int i= 0;i<stringBlockArray.Length;i++) 
@@ -127,11 +127,11 @@ namespace aspNetMmieInternal
 				if (headerLine.Length>0) 
 				{
 					headerLine = ImapHelper.ExtractBetweenDelimiters(null, ResourceStrings.Decode("ᒒ"), headerLine);                 
-					byteList.Add(headerLine);
+					lines.Add(headerLine);
 				}
 			}
 
-			return byteList;
+			return lines;
 		}
 
 		/// <summary>
@@ -144,7 +144,7 @@ namespace aspNetMmieInternal
 		{
 			string[] stringBlockArray = ImapHelper.SplitOnPattern(stringBlock);
 
-			ArrayList byteList = new ArrayList();
+			ArrayList numberTexts = new ArrayList();
 
 			Regex r = PatternCache.SizePattern;
 					
@@ -162,31 +162,31 @@ namespace aspNetMmieInternal
 								string idInString = m.Groups[ResourceStrings.Decode("ᓜᓒᓣᓎ")].Value;
 								if (idInString.Length>0)
 								{
-									byteList.Add(idInString);
+									numberTexts.Add(idInString);
 								}
 							}
 				}
 			}
   
-			int[] iReturnValue = new int[1];
-			iReturnValue[0]=-1;
-			if (byteList.Count>0)
+			int[] numbers = new int[1];
+			numbers[0]=-1;
+			if (numberTexts.Count>0)
 			{
-				iReturnValue = new int[byteList.Count];
-				for (int iIndex=0;iIndex<byteList.Count;iIndex++)
+				numbers = new int[numberTexts.Count];
+				for (int iIndex=0;iIndex<numberTexts.Count;iIndex++)
 				{
 					try
 					{
-						iReturnValue[iIndex]=Int32.Parse(byteList[iIndex].ToString());
+						numbers[iIndex]=Int32.Parse(numberTexts[iIndex].ToString());
 					}
 					catch
 					{
-						iReturnValue[iIndex]=-1;
+						numbers[iIndex]=-1;
 					}
 				}
 			}
 
-			return iReturnValue;
+			return numbers;
 		}
 	}
 
