@@ -485,13 +485,13 @@ namespace aspNetIMAP {
         Header h = this.Headers[headerName];
         if (h.Addresses != null && h.Addresses.Count > 0) {
           string n;
-          foreach (Address addy in h.Addresses) {
-            n = addy.Name;
+          foreach (Address address in h.Addresses) {
+            n = address.Name;
             if (n == null) {
               n = string.Empty;
             }
             // A null display name is stored as an empty string.
-            retval[addy.EmailAddress] = n;
+            retval[address.EmailAddress] = n;
           }
         }
       }
@@ -539,28 +539,26 @@ namespace aspNetIMAP {
       StringCollection data = GetFetchResponse(response, tag);
       MimeEnvelope[] retval = new MimeEnvelope[0];
       ArrayList list = new ArrayList();
-      string tokens;
       MimeEnvelope me;
       foreach (string item in data) {
-        tokens = item;
         me = new MimeEnvelope();
         try {
-          me.Size = GetSize(tokens);
+          me.Size = GetSize(item);
         } catch {
           me.Size = -1;
         }
         try {
-          me.UniqueId = GetUid(tokens);
+          me.UniqueId = GetUid(item);
         } catch {
           me.UniqueId = -1;
         }
         try {
-          me.InternalDate = GetInternalDateTime(tokens);
+          me.InternalDate = GetInternalDateTime(item);
         } catch {
           me.InternalDate = DateTime.MinValue;
         }
         try {
-          me.Flags = GetFlags(tokens, me.UniqueId);
+          me.Flags = GetFlags(item, me.UniqueId);
         } catch {
           me.Flags = new FlagCollection();
         }
@@ -568,7 +566,7 @@ namespace aspNetIMAP {
         // the public overload always passes true.
         if (withHeaderString) {
           try {
-            me.BodyStructure = GetBodyStructure(tokens);
+            me.BodyStructure = GetBodyStructure(item);
           } catch { }
           try {
             SetAttachmentNames(me);
@@ -632,9 +630,9 @@ namespace aspNetIMAP {
       FlagCollection retval = new FlagCollection();
       Match m = PatternCache.FlagsPattern.Match(response);
       if (m != null) {
-        Group oneOrMore = m.Groups["flags"];
-        if (oneOrMore != null && oneOrMore.Value != null && oneOrMore.Value.Length > 0) {
-          retval = new FlagCollection(oneOrMore.Value, uid);
+        Group flagsGroup = m.Groups["flags"];
+        if (flagsGroup != null && flagsGroup.Value != null && flagsGroup.Value.Length > 0) {
+          retval = new FlagCollection(flagsGroup.Value, uid);
         }
       }
       return retval;
@@ -651,17 +649,17 @@ namespace aspNetIMAP {
       BodyStructure retval = new BodyStructure(bs);
       return retval;
     }
-    internal static void SetAttachmentNames(MimeEnvelope th) {
-      if (th == null) { return; }
-      if (th.BodyStructure == null) { return; }
-      BodyStructureAttachment[] attach = th.BodyStructure.Attachments();
+    internal static void SetAttachmentNames(MimeEnvelope envelope) {
+      if (envelope == null) { return; }
+      if (envelope.BodyStructure == null) { return; }
+      BodyStructureAttachment[] attach = envelope.BodyStructure.Attachments();
       // An attachment with a null decoded name leaves a null slot in the array, so the array
       // length always equals the attachment count.
-      th.AttachmentNames = new string[attach.Length];
+      envelope.AttachmentNames = new string[attach.Length];
       for (int i = 0; i < attach.Length; i++) {
         BodyStructureAttachment ba = attach[i];
         if (ba.DecodedName() != null) {
-          th.AttachmentNames[i] = ba.DecodedName();
+          envelope.AttachmentNames[i] = ba.DecodedName();
         }
       }
     }

@@ -82,13 +82,12 @@ namespace aspNetIMAP {
 		/// </summary>
 		public override string ToString() {
 			string s = ResourceStrings.Get(ResourceStrings.Key.StringRepresentation);
-			string format = s;
 			object[] parms = new object[4];
 			parms[0] = this.storageUsed;
 			parms[1] = this.storageTotal;
 			parms[2] = this.messageUsed;
 			parms[3] = this.messageTotal;
-			s = string.Format(format, parms);
+			s = string.Format(s, parms);
 			return s;
 		}
 		

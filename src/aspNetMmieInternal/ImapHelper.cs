@@ -645,50 +645,50 @@ namespace aspNetMmieInternal {
 
             Regex rx = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.IgnorePatternWhitespace);
 
-            MatchCollection mc1 = rx.Matches(p_source);
+            MatchCollection matches = rx.Matches(p_source);
 
-            NameValueCollection nm = new NameValueCollection();
+            NameValueCollection map = new NameValueCollection();
             string x;
             string y;
 
-            foreach (Match m in mc1) {
+            foreach (Match m in matches) {
                 x = m.Groups[ResourceStrings.Get("ᓖᓒᓍ")].Value;
                 y = m.Groups[ResourceStrings.Get("ᓞᓒᓍ")].Value;
                 if (x.Length > 0 && y.Length > 0) {
-                    nm.Add(x,y);
+                    map.Add(x,y);
                 }
             }
 
             // With no pairs at all, the result is empty even when the template holds non-digit
             // text.
-            if (nm.Count == 0) {
+            if (map.Count == 0) {
                 return string.Empty;
             }
 
-            string headerValue = string.Empty;
-            StringBuilder sbHeaders = new StringBuilder();
+            string digits = string.Empty;
+            StringBuilder result = new StringBuilder();
 
             foreach (char c in p_template) {
                 if (Char.IsDigit(c)) {
-                    headerValue += c.ToString();
+                    digits += c.ToString();
                 } else {
-                    if (headerValue.Length > 0) {
-                        if (nm[headerValue] != null) {
-                            sbHeaders.Append(nm[headerValue]);
+                    if (digits.Length > 0) {
+                        if (map[digits] != null) {
+                            result.Append(map[digits]);
                         }
                     }
-                    sbHeaders.Append(c.ToString());
-                    headerValue = string.Empty;
+                    result.Append(c.ToString());
+                    digits = string.Empty;
                 }
             }
             // The template may end in a digit run, which is otherwise flushed only when a
             // non-digit character follows.
-            if (headerValue.Length > 0) {
-                if (nm[headerValue] != null) {
-                    sbHeaders.Append(nm[headerValue]);
+            if (digits.Length > 0) {
+                if (map[digits] != null) {
+                    result.Append(map[digits]);
                 }
             }
-            return sbHeaders.ToString();
+            return result.ToString();
         }
 
         /// <summary>
