@@ -19,18 +19,18 @@ namespace aspNetMmieInternal {
         }
 
         internal static string NextRandomDigits() {
-            string tmpTag = string.Empty;
+            string tag = string.Empty;
 
             // The lock is needed because System.Random is not thread-safe, and tags may be
             // generated from several connections at once. The result always has IMAP4.tagLength
             // characters, each a single decimal digit.
             lock (randomLock) {
                 for (int i = 0; i < IMAP4.tagLength; i++) {
-                    tmpTag += random.Next(0, 9).ToString();
+                    tag += random.Next(0, 9).ToString();
                 }
             }
 
-            return tmpTag;
+            return tag;
         }
 
         /// <summary>
@@ -202,9 +202,8 @@ namespace aspNetMmieInternal {
                 return tmp;
             }
 
-            int toIndexA = FindLineStartOffset(p_resp, 10);
-            string s1 = Encoding.ASCII.GetString(p_resp, toIndexA, p_resp.Length - toIndexA);
-            return s1;
+            int lineStart = FindLineStartOffset(p_resp, 10);
+            return Encoding.ASCII.GetString(p_resp, lineStart, p_resp.Length - lineStart);
         }
 
         /// <summary>
