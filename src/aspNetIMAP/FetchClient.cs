@@ -194,17 +194,16 @@ namespace aspNetIMAP {
 				}
 
 				// find the length of the data returned
-				int idxOfLastClosingBrace = ImapHelper.FindLineStartOffset(cr.GetRawData(), 10);
-				if(idxOfLastClosingBrace < offset) {
-					idxOfLastClosingBrace = offset;
+				int trailerStart = ImapHelper.FindLineStartOffset(cr.GetRawData(), 10);
+				if(trailerStart < offset) {
+					trailerStart = offset;
 				}
 				// The text from this point to the end of the buffer is the trailing line of the
 				// response; its length after stripping is added to the line start to mark where
 				// the data ends.
-				string strLengthOfNextLiteral = System.Text.Encoding.ASCII.GetString(cr.GetRawData(), idxOfLastClosingBrace, cr.GetRawData().Length - idxOfLastClosingBrace);
-				strLengthOfNextLiteral = ResponseParser.StripLiteralLength(strLengthOfNextLiteral);
-				int indLength = strLengthOfNextLiteral.Length;
-				int endIndexOfBody = idxOfLastClosingBrace + indLength;
+				string trailer = System.Text.Encoding.ASCII.GetString(cr.GetRawData(), trailerStart, cr.GetRawData().Length - trailerStart);
+				trailer = ResponseParser.StripStatusTrailer(trailer);
+				int endIndexOfBody = trailerStart + trailer.Length;
 				// Example: a header line of 20 bytes gives offset 20; a trailing line starting at
 				// 120 that strips to 3 characters puts the end at 123, so the length is 103.
 				int actualBodyLength = endIndexOfBody - offset;
@@ -1288,11 +1287,11 @@ namespace aspNetIMAP {
 			ImapHelper.RequireNotNull("MailFolder", fc.IMAP4);
 			// Each command gets a fresh tag so that its completion line can be matched to this
 			// request.
-			string strCommandId = ImapHelper.NextRandomDigits();
-			ImapResponse cr = Command.Fetch(fc.IMAP4, strCommandId, messageSet, dataItem, uniqueBasedMessageSet);
+			string tag = ImapHelper.NextRandomDigits();
+			ImapResponse cr = Command.Fetch(fc.IMAP4, tag, messageSet, dataItem, uniqueBasedMessageSet);
 			// Throws when the server does not complete the tagged fetch successfully, so callers
 			// only see responses that finished with success.
-			ImapHelper.ThrowOnCompletion(strCommandId, cr, "Command received a bad response from the server relating to fetch request '" + messageSet + "'.");
+			ImapHelper.ThrowOnCompletion(tag, cr, "Command received a bad response from the server relating to fetch request '" + messageSet + "'.");
 			return cr;
 		}
 	}

@@ -121,7 +121,7 @@ namespace aspNetMmieInternal
 		/// that still belongs to the data: the tagged status line and the ")" that closes the FETCH
 		/// item are cut off.
 		/// </summary>
-		public static string StripLiteralLength(string trailer)
+		public static string StripStatusTrailer(string trailer)
 		{
 			string text = trailer.TrimEnd('\r', '\n');
 			int lastLine = text.LastIndexOf('\n');

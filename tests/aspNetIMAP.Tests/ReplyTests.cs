@@ -113,9 +113,9 @@ namespace aspNetIMAP.Tests
 		}
 
 		[Fact]
-		public void StripLiteralLengthCutsTaggedLineAndClosingParenthesis()
+		public void StripStatusTrailerCutsTaggedLineAndClosingParenthesis()
 		{
-			Assert.Equal("Hello (world)\r\n", ResponseParser.StripLiteralLength("Hello (world)\r\n)\r\nA6 OK Fetch completed (0.001 secs).\r\n"));
+			Assert.Equal("Hello (world)\r\n", ResponseParser.StripStatusTrailer("Hello (world)\r\n)\r\nA6 OK Fetch completed (0.001 secs).\r\n"));
 		}
 
 		[Fact]
