@@ -335,7 +335,6 @@ namespace aspNetIMAP {
 		}
 		public Envelope[] Envelope(string messageSet, IndexType indexType) {
 			ImapHelper.RequireNonBlank("messageSet", messageSet);
-			ImapHelper.NextRandomDigits();
 			ImapResponse cr = RunFetch(messageSet, IMAP4FetchItem.Envelope, indexType);
 			string clientData = cr.ToString();
 			return aspNetIMAP.Envelope.Parse(clientData);

@@ -843,8 +843,6 @@ namespace aspNetIMAP
 
 		{
 
-			aspNetMmieInternal.ImapHelper.NextRandomDigits();
-
 			m_imap.DeleteFolder(Path);
 
 			return true;
@@ -892,8 +890,6 @@ namespace aspNetIMAP
 			string name = BuildPath(folderName, delimiter);
 
 
-
-			aspNetMmieInternal.ImapHelper.NextRandomDigits();
 
 			m_imap.DeleteFolder(name);
 

@@ -189,7 +189,7 @@ namespace aspNetMmieInternal
 			targetEndPoint = remoteEP;
 			// The proxy is used only for TCP sockets; any other protocol connects directly to
 			// remoteEP.
-			if (GetUseProxy() & GetProxyType() != IMAPProxyType.None && socket.ProtocolType == ProtocolType.Tcp)
+			if (GetUseProxy() && GetProxyType() != IMAPProxyType.None && socket.ProtocolType == ProtocolType.Tcp)
 			{
 				Log(ResourceStrings.Decode("ᒬᓘᓗᓗᓎᓌᓝᓒᓗᓐᒉᓝᓘᒉᓙᓛᓘᓡᓢᒉᓎᓗᓍᓙᓘᓒᓗᓝᒉ") + GetProxyEndPoint().ToString());
 				try
